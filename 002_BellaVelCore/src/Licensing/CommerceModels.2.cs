@@ -90,7 +90,7 @@ public static class CommerceProtocol
             // Keys must be 2048 to 8192 bits, and the signature is checked over the same prefix
             // plus payload that Sign used.
             if (key is null || key.KeySize is < 2048 or > 8192 || payload.Length > MaximumProofBytes ||
-                !key.VerifyData([.. Domain, .. payload], Convert.FromBase64String(proof.Signature), HashAlgorithmName.SHA256,
+                !key.VerifyData((byte[])[.. Domain, .. payload], Convert.FromBase64String(proof.Signature), HashAlgorithmName.SHA256,
                     RSASignaturePadding.Pkcs1))
             {
                 throw new CryptographicException();

@@ -1,7 +1,6 @@
 /*
  * Defines the client kind byte values and the hub path and method names used for messaging.
  */
-using BellaVel.Core.Signaling;
 using MessagePack;
 
 namespace BellaVel.Core.Protocol;

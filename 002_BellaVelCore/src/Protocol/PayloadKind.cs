@@ -12,6 +12,10 @@ namespace BellaVel.Core.Protocol;
 /// </summary>
 public enum PayloadKind : ushort
 {
+    /// <summary>
+    /// Zero is also the enum's default value.
+    /// </summary>
+    Unknown = 0,
     HelloRequest = 1,
     HelloChallenge,
     HelloResponse,

@@ -57,4 +57,22 @@ public sealed class SignalEnvelope
     /// </summary>
     [IgnoreMember]
     public bool IsBroadcast => To.Length == 0;
+
+    /// <summary>
+    /// A new envelope for one payload: the current version, the payload's own Kind, a fresh
+    /// MessageId, the send time now, and the payload serialized in the clear.
+    /// </summary>
+    public static SignalEnvelope Create<T>(Guid from, T payload, Guid[] to) where T : IPayload => new()
+    {
+        Version = ProtocolVersion.Current,
+        Kind = T.Kind,
+        MessageId = Guid.NewGuid(),
+        From = from,
+        To = to,
+        SentUtcTicks = DateTime.UtcNow.Ticks,
+        Payload = BellaVelSerializer.Serialize(payload)
+    };
+
+    /// <summary>Reads the (unprotected) payload as T, the type that Kind names.</summary>
+    public T Unpack<T>() where T : IPayload => BellaVelSerializer.Deserialize<T>(Payload);
 }
