@@ -16,7 +16,10 @@ namespace BellaVel.Core.Updates;
 
 public static class UpdateFeed
 {
-    /// <summary>The key the published feed is signed with; its private half is kept by the publisher.</summary>
+    /// <summary>
+    /// The feed's verifying key, made for this project in place of the publisher's; its private half
+    /// is kept nowhere, so tests sign with a key of their own and pass its public half.
+    /// </summary>
     private const string FeedKey = """
         -----BEGIN PUBLIC KEY-----
         MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAENwGdtN7JiL52zJslAO/6UI+HYW08
