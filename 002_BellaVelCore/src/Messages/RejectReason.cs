@@ -17,5 +17,7 @@ public enum RejectReason : byte
     ServerFull = 4,
     DeviceEnrollmentRequired = 5,
     DeviceAuthenticationFailed = 6,
-    DeviceReleased = 7
+    DeviceReleased = 7,
+    /// <summary>The claimed identity cannot be used as given, such as a display name out of range.</summary>
+    UnknownIdentity = 8
 }

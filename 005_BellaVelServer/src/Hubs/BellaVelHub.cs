@@ -46,8 +46,9 @@ public sealed class BellaVelHub(
 	public override async Task OnConnectedAsync()
 	{
 		// The session exists from the first moment, unauthenticated, because Send aborts any
-		// connection it cannot find in the registry.
-		sessions.Add(new ClientSession(Context.ConnectionId));
+		// connection it cannot find in the registry. The abort handler lets the reaper, a newer
+		// session and the manager close this connection.
+		sessions.Add(Context.ConnectionId, RemoteAddressOf(Context)).SetAbortHandler(Context.Abort);
 		await base.OnConnectedAsync();
 	}
 
@@ -83,7 +84,7 @@ public sealed class BellaVelHub(
 
 		if (!ProtocolVersion.IsSupported(envelope.Version))
 		{
-			await RejectAsync(RejectReason.ProtocolIncompatible,
+			await RejectAsync(RejectReason.UnsupportedProtocolVersion,
 				$"This server speaks protocol v2, the client sent v{envelope.Version}.");
 			return;
 		}
@@ -174,7 +175,7 @@ public sealed class BellaVelHub(
 
 		if (!ProtocolVersion.IsSupported(request.ProtocolVersion))
 		{
-			await RejectAsync(RejectReason.ProtocolIncompatible,
+			await RejectAsync(RejectReason.UnsupportedProtocolVersion,
 				$"This server speaks protocol v2, the client speaks v{request.ProtocolVersion}.");
 			return;
 		}
@@ -187,9 +188,9 @@ public sealed class BellaVelHub(
 		// needing enrollment.
 		if (request.ClientId == Guid.Empty ||
 		    request.DevicePublicKey is not { Length: >= 32 and <= 256 } ||
-		    request.ClientKind is not (ClientKind.Graphical or ClientKind.Headless))
+		    request.ClientKind is not (ClientKind.Desktop or ClientKind.Mobile))
 		{
-			await RejectAsync(RejectReason.EnrollmentRequired,
+			await RejectAsync(RejectReason.DeviceEnrollmentRequired,
 				"This server requires registered devices. Use an enrollment-capable client and an invitation from Server Manager.");
 			return;
 		}
@@ -198,7 +199,7 @@ public sealed class BellaVelHub(
 		// rejected.
 		if ((request.EnrollmentToken?.Length ?? 0) > 64)
 		{
-			await RejectAsync(RejectReason.AuthenticationFailed, "Invalid enrollment credential.");
+			await RejectAsync(RejectReason.DeviceAuthenticationFailed, "Invalid enrollment credential.");
 			return;
 		}
 
@@ -262,7 +263,7 @@ public sealed class BellaVelHub(
 		// The key checked is the one claimed in the hello request and stored on the session.
 		if (!DeviceProof.Verify(session.DevicePublicKey, response.DeviceSignature, challenge))
 		{
-			await RejectAsync(RejectReason.AuthenticationFailed, "The device-key proof did not verify.");
+			await RejectAsync(RejectReason.DeviceAuthenticationFailed, "The device-key proof did not verify.");
 			return;
 		}
 
@@ -279,13 +280,13 @@ public sealed class BellaVelHub(
 				try { devices.AuthenticateOrEnroll(session.ClientId, session.DevicePublicKey, session.EnrollmentToken, session.DisplayName, session.Kind); }
 				catch (DeviceAdmissionException ex)
 				{
-					// Codes with no specific mapping fall back to AuthenticationFailed.
+					// Codes with no specific mapping fall back to DeviceAuthenticationFailed.
 					var reason = ex.Code switch
 					{
 						RejectReasonCode.Full => RejectReason.ServerFull,
 						RejectReasonCode.Released => RejectReason.DeviceReleased,
-						RejectReasonCode.EnrollmentRequired => RejectReason.EnrollmentRequired,
-						_ => RejectReason.AuthenticationFailed
+						RejectReasonCode.EnrollmentRequired => RejectReason.DeviceEnrollmentRequired,
+						_ => RejectReason.DeviceAuthenticationFailed
 					};
 					// Rejecting inside the inner try still releases the gate through the outer
 					// finally.
@@ -313,7 +314,7 @@ public sealed class BellaVelHub(
 
 			if (duplicateOnSharedChannel)
 			{
-				await RejectAsync(RejectReason.IdentityInUse, "Someone in your shared channels is already signed in with this name.");
+				await RejectAsync(RejectReason.DisplayNameInUse, "Someone in your shared channels is already signed in with this name.");
 				return;
 			}
 
@@ -450,7 +451,7 @@ public sealed class BellaVelHub(
 		if (!sender.ChannelRevisions.TryGetValue(envelope.ChannelId, out var revision) ||
 		    envelope.ChannelRevision != revision ||
 		    envelope.To.Length != 1 ||
-		    envelope.Protection != MessageProtection.EndToEnd)
+		    envelope.Protection != MessageProtection.AesGcm)
 		{
 			// Any violation closes the sender's connection instead of dropping the message: a
 			// channel it does not hold, a stale revision, a recipient list that is not exactly one

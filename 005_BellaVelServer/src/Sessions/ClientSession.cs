@@ -28,7 +28,7 @@ public sealed class ClientSession
         ConnectedUtc = DateTimeOffset.UtcNow;
         DisplayName = string.Empty;
         ClientVersion = string.Empty;
-        Status = UserStatus.Online;
+        Status = UserStatus.Available;
         StatusChangedUtcTicks = DateTimeOffset.UtcNow.UtcTicks;
         ChannelIds = Array.Empty<Guid>();
         ChannelRevisions = new Dictionary<Guid, long>();
