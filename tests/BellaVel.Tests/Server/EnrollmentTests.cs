@@ -1,0 +1,64 @@
+/*
+ * Automatic enrollment over /enrollment/challenge and /enrollment/complete on a new server, and
+ * the enrollment policies that Server Manager sets through the management pipe.
+ */
+using System.Security.Cryptography;
+using BellaVel.Core.Enrollment;
+using BellaVel.Core.Management;
+using BellaVel.Core.Security;
+using BellaVel.Tests.Support;
+
+namespace BellaVel.Tests.Server;
+
+public class EnrollmentTests
+{
+    [Fact]
+    public async Task DevicesEnrollOnANewServerUntilTheFreeSeatsAreTaken()
+    {
+        await using var server = await ServerProcess.StartAsync();
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+
+        var forged = await server.EnrollAsync(key, Guid.NewGuid(), "Forged", badSignature: true);
+        Assert.Equal(("rejected", ""), (forged.State, forged.Passphrase));
+
+        var first = await server.EnrollAsync(key, Guid.NewGuid(), "Ann");
+        Assert.Equal(("enrolled", ServerProcess.Passphrase, server.ServerId), (first.State, first.Passphrase, first.ServerId));
+        Assert.True(CertificateFingerprint.Matches(server.Fingerprint, first.Fingerprint));
+        Assert.Equal("enrolled", (await server.EnrollAsync(key, Guid.NewGuid(), "Bob")).State);
+        Assert.Equal("enrolled", (await server.EnrollAsync(key, Guid.NewGuid(), "Cy")).State);
+
+        var fourth = await server.EnrollAsync(key, Guid.NewGuid(), "Dee");
+        Assert.Equal("rejected", fourth.State);
+        Assert.Contains("seats are allocated", fourth.Message);
+        var invitation = await ManagementPipeClient.SendAsync(server.ServerId, new() { Operation = "CreateInvitation", ChannelIds = [ChannelRules.GeneralId] });
+        Assert.Contains("seats are allocated", invitation.Error);
+    }
+
+    [Fact]
+    public async Task EnrollmentFollowsThePolicyTheManagerSets()
+    {
+        await using var server = await ServerProcess.StartAsync();
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        Task<ManagementResponse> Manage(ManagementRequest request) => ManagementPipeClient.SendAsync(server.ServerId, request);
+
+        await Manage(new() { Operation = "SetEnrollmentPolicy", EnrollmentMode = EnrollmentMode.JoinCode, JoinCode = "join-code-42" });
+        Assert.Contains("join code does not match", (await server.EnrollAsync(key, Guid.NewGuid(), "Ann", "wrong-code")).Message);
+        var coded = Guid.NewGuid();
+        Assert.Equal("enrolled", (await server.EnrollAsync(key, coded, "Ann", "join-code-42")).State);
+
+        await Manage(new() { Operation = "SetEnrollmentPolicy", EnrollmentMode = EnrollmentMode.ManagerApproval });
+        var waiting = Guid.NewGuid();
+        var pending = await server.EnrollAsync(key, waiting, "Bob");
+        Assert.Equal(("pending", ""), (pending.State, pending.Passphrase));
+        var approved = await Manage(new() { Operation = "ApproveEnrollment", DeviceId = waiting });
+        Assert.Contains(approved.Status!.Devices, d => d.DeviceId == waiting);
+        Assert.Equal("enrolled", (await server.EnrollAsync(key, waiting, "Bob")).State);
+
+        await Manage(new() { Operation = "SetEnrollmentPolicy", EnrollmentMode = EnrollmentMode.Disabled });
+        Assert.Contains("disabled", (await server.EnrollAsync(key, Guid.NewGuid(), "Cy")).Message);
+
+        await Manage(new() { Operation = "ReleaseDevice", DeviceId = coded });
+        var released = await server.EnrollAsync(key, coded, "Ann");
+        Assert.Equal(("rejected", true), (released.State, released.DeviceReleased));
+    }
+}

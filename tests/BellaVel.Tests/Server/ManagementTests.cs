@@ -1,0 +1,58 @@
+/*
+ * Server Manager's side of the server: requests over the local management pipe.
+ */
+using System.Buffers.Binary;
+using System.IO.Pipes;
+using System.Text.Json;
+using BellaVel.Core.Enrollment;
+using BellaVel.Core.Management;
+using BellaVel.Core.Security;
+using BellaVel.Tests.Support;
+
+namespace BellaVel.Tests.Server;
+
+public class ManagementTests(ServerProcess server) : IClassFixture<ServerProcess>
+{
+    private Task<ManagementResponse> Send(ManagementRequest request) => ManagementPipeClient.SendAsync(server.ServerId, request);
+
+    [Fact]
+    public async Task PipeClientGetsStatusCreatesChannelAndInvitationSetsPolicyAndAnUnsignedLicenseIsRefused()
+    {
+        var status = (await Send(new())).Status!;
+        Assert.Equal((server.ServerId, 3, "free"), (status.ServerId, status.Capacity, status.LicenseKind));
+        Assert.True(CertificateFingerprint.Matches(server.Fingerprint, status.CertificateFingerprint));
+
+        var ops = (await Send(new() { Operation = "CreateChannel", ChannelName = "Ops" })).Status!.Channels.Single(c => c.Name == "Ops").Id;
+        var invited = await Send(new() { Operation = "CreateInvitation", InvitationMinutes = 60, ChannelIds = [ops] });
+        Assert.Equal(64, invited.Invitation!.Token.Length);
+        Assert.Equal([ops], invited.Status!.Invitations.Single(i => i.InvitationId == invited.Invitation.InvitationId).ChannelIds);
+
+        status = (await Send(new() { Operation = "SetEnrollmentPolicy", EnrollmentMode = EnrollmentMode.JoinCode, JoinCode = "join-code-42" })).Status!;
+        Assert.Equal((EnrollmentMode.JoinCode, true), (status.EnrollmentMode, status.HasJoinCode));
+
+        var claims = JsonSerializer.SerializeToUtf8Bytes(new { product = "BellaVel", schemaVersion = 1, serverId = server.ServerId,
+            seats = 100, revision = 1, testMode = false, kind = "purchased", licensee = "Nobody", issuedUtc = DateTimeOffset.UtcNow });
+        var unsigned = JsonSerializer.Serialize(new { payload = Convert.ToBase64String(claims), signature = "" });
+        var refused = await Send(new() { Operation = "ImportCapacityLicense", CapacityLicenseJson = unsigned });
+        Assert.False(refused.Success);
+        Assert.Contains("signature does not verify", refused.Error);
+        Assert.Equal(3, (await Send(new())).Status!.Capacity);
+    }
+
+    [Fact]
+    public async Task UnknownOperationsProtectedChannelsAndMalformedFramesAreRefused()
+    {
+        Assert.Equal("Unsupported management operation.", (await Send(new() { Operation = "Shutdown" })).Error);
+        Assert.Contains("cannot be deleted", (await Send(new() { Operation = "DeleteChannel", ChannelId = ChannelRules.GeneralId })).Error);
+
+        await using (var pipe = new NamedPipeClientStream(".", ManagementProtocol.PipeName(server.ServerId), PipeDirection.InOut, PipeOptions.CurrentUserOnly))
+        {
+            await pipe.ConnectAsync(30_000);
+            var header = new byte[4];
+            BinaryPrimitives.WriteInt32LittleEndian(header, ManagementProtocol.MaximumFrameBytes + 1);
+            await pipe.WriteAsync(header);
+            Assert.Equal(0, await pipe.ReadAsync(new byte[1]));
+        }
+        Assert.True((await Send(new())).Success);
+    }
+}
