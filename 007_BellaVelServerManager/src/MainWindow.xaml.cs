@@ -757,6 +757,8 @@ public partial class MainWindow : Window
     {
         _state.LanAccessConfigured = status.Lan;
         _state.RemoteAccessConfigured = status.Remote;
+        LanConfiguredLabel.Text = status.Lan ? UiText.L("Configured") : "";
+        RemoteConfiguredLabel.Text = status.Remote ? UiText.L("Configured") : "";
     }
 
     /// <summary>
@@ -890,15 +892,15 @@ public partial class MainWindow : Window
         // Leaving join-code mode unchecks Show, which empties and hides the visible code box.
         if (!showCode) ShowJoinCode.IsChecked = false;
         JoinCodePanel.Visibility = showCode ? Visibility.Visible : Visibility.Collapsed;
-        GeneralEnrollmentNote.Visibility = mode is EnrollmentMode.JoinCode or EnrollmentMode.Trusted or EnrollmentMode.Approval
+        GeneralEnrollmentNote.Visibility = mode is EnrollmentMode.JoinCode or EnrollmentMode.Open or EnrollmentMode.ManagerApproval
             ? Visibility.Visible : Visibility.Collapsed;
-        ManualEnrollmentNote.Visibility = mode == EnrollmentMode.ManualOnly ? Visibility.Visible : Visibility.Collapsed;
-        ApprovalRequestsPanel.Visibility = mode == EnrollmentMode.Approval ? Visibility.Visible : Visibility.Collapsed;
+        ManualEnrollmentNote.Visibility = mode == EnrollmentMode.Disabled ? Visibility.Visible : Visibility.Collapsed;
+        ApprovalRequestsPanel.Visibility = mode == EnrollmentMode.ManagerApproval ? Visibility.Visible : Visibility.Collapsed;
         UpdateEnrollmentDirty();
     }
     /// <summary>
     /// &amp;&amp; binds tighter than ||: dirty when join-code mode has a typed code, or when the
-    /// selected mode differs from the server's. Example: server Approval, box Trusted gives true;
+    /// selected mode differs from the server's. Example: server ManagerApproval, box Open gives true;
     /// with Management null only the first part applies.
     /// </summary>
     private void UpdateEnrollmentDirty()

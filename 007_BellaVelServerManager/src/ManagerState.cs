@@ -66,7 +66,7 @@ public sealed class ManagerState : INotifyPropertyChanged
     public bool CanConfigureEnrollment => CanManageChannels && Administrator;
     public bool EnrollmentDirty { get; set; }
     public bool CanSaveEnrollment => CanConfigureEnrollment && EnrollmentDirty;
-    public bool CanReviewEnrollment => CanConfigureEnrollment && Management?.EnrollmentMode == EnrollmentMode.Review;
+    public bool CanReviewEnrollment => CanConfigureEnrollment && Management?.EnrollmentMode == EnrollmentMode.ManagerApproval;
     public ObservableCollection<ChannelInfo> Channels { get; } = [];
     public ObservableCollection<ChannelChoice> ChannelChoices { get; } = [];
     private ChannelInfo? _selectedChannel;

@@ -11,11 +11,11 @@ internal static class ManagerTheme
 {
     private static readonly (string Key, string Dark, string Light)[] Colors =
     [
-        ("Background", "#1E2127", "#EFF2F6"), ("Panel", "#252A32", "#FFFFFF"),
-        ("Input", "#303741", "#F3F6FA"), ("Line", "#414B59", "#A0AABB"),
-        ("Text", "#E7EBF1", "#202A39"), ("Muted", "#ABB6C6", "#4A5A6F"),
+        ("WindowBackground", "#1E2127", "#EFF2F6"), ("CardBackground", "#252A32", "#FFFFFF"),
+        ("FieldSurface", "#303741", "#F3F6FA"), ("CardBorder", "#414B59", "#A0AABB"),
+        ("WindowForeground", "#E7EBF1", "#202A39"), ("SecondaryText", "#ABB6C6", "#4A5A6F"),
         ("Accent", "#6495ED", "#225BB2"), ("AccentText", "#101925", "#FFFFFF"),
-        ("WarningText", "#F0C77A", "#805000"), ("ConfiguredText", "#91DABE", "#176349"),
+        ("WarningText", "#F0C77A", "#805000"), ("PositiveText", "#91DABE", "#176349"),
         ("FocusLine", "#FFFFFF", "#174784")
     ];
 

@@ -14,7 +14,6 @@ using System.Text.Json;
 using BellaVel.Core;
 using BellaVel.Core.Localization;
 using BellaVel.Core.Security;
-using BellaVel.Core.Server;
 
 namespace BellaVel.ServerManager.Services;
 
