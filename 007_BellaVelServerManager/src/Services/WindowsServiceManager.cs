@@ -125,18 +125,25 @@ public static class WindowsServiceManager
         Wait(state => !state.Installed);
     });
 
+    /// <summary>
+    /// Waits while the service is "Start pending" or "Stop pending"; a service that settles in
+    /// another state than the wanted one, such as a server that stops at start, is reported.
+    /// </summary>
     private static void ChangeState(string command, string wanted)
     {
         if (Read().Status == wanted) return;
         Run(command, ServiceName);
-        Wait(state => state.Status == wanted);
+        var status = Wait(state => !state.Status.EndsWith(" pending", StringComparison.Ordinal)).Status;
+        if (status != wanted)
+            throw new InvalidOperationException(UiText.F($"The service is {UiText.L(status)} instead of {UiText.L(wanted)}. Check Windows Event Viewer for server errors."));
     }
 
-    private static void Wait(Func<ServerServiceState, bool> reached)
+    private static ServerServiceState Wait(Func<ServerServiceState, bool> reached)
     {
         var watch = Stopwatch.StartNew();
-        while (!reached(Read()))
+        for (var state = Read(); ; state = Read())
         {
+            if (reached(state)) return state;
             if (watch.Elapsed > StateTimeout)
                 throw new InvalidOperationException(UiText.L("The service did not reach the requested state in time. Check Windows Event Viewer for server errors."));
             Thread.Sleep(500);
