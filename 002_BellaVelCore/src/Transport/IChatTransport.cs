@@ -37,7 +37,9 @@ public enum IceCandidateKind : byte
 public enum SendPath : byte
 {
     Automatic,
-    ForceRelay
+    ForceRelay,
+    /// <summary>The direct link's bulk channel while it is open, else the server: large file transfers.</summary>
+    BulkFile
 }
 
 public interface IChatTransport : IAsyncDisposable

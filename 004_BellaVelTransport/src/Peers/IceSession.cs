@@ -139,7 +139,7 @@ public sealed class IceSession : IAsyncDisposable
             RTCIceCandidateType.host => IceCandidateKind.Host,
             RTCIceCandidateType.prflx => IceCandidateKind.PeerReflexive,
             RTCIceCandidateType.srflx => IceCandidateKind.ServerReflexive,
-            RTCIceCandidateType.relay => IceCandidateKind.Relayed,
+            RTCIceCandidateType.relay => IceCandidateKind.Relay,
             _ => IceCandidateKind.Unknown,
         },
         reachedOverThis is not null && IsUnspecified(candidate.address) ? LocalAddressFor(reachedOverThis) : candidate.address ?? string.Empty,
@@ -253,17 +253,13 @@ public sealed class IceSession : IAsyncDisposable
 
     /// <summary>Sends an envelope to the peer over the data channel, end-to-end encrypted.</summary>
     /// <remarks>
-    /// The route is chosen by the payload's kind, not by which end of the connection is speaking.
+    /// The channel is chosen by the caller's lane, not by which end of the connection is speaking.
     /// </remarks>
-    public ValueTask SendAsync(SignalEnvelope envelope)
+    public ValueTask SendAsync(SignalEnvelope envelope, SendPath path = SendPath.Automatic)
     {
-        // Only FullSyncChunk goes on the bulk channel; every other kind, including small control
+        // Only the BulkFile lane goes on the bulk channel; every other send, including small control
         // payloads, shares the chat channel.
-        var channel = envelope.Kind switch
-        {
-            PayloadKind.FullSyncChunk => _bulk,
-            _ => _chat,
-        };
+        var channel = path is SendPath.BulkFile ? _bulk : _chat;
         // A channel that is still null or not yet open throws here. PeerLink catches this and
         // falls back to the server path.
         if (channel is not { IsOpened: true })

@@ -2,7 +2,7 @@
  * Holds the route to a single peer. The server path is always available, and an optional
  * IceSession takes over once its chat channel opens. State moves from Relayed to Direct when the
  * session raises Opened. It moves back to Relayed when the session fails, a direct send throws, or
- * the peer signals IceFailed, and it becomes Closed on dispose. _gate guards _ice and _state
+ * the peer signals IceFailed, and it becomes Disconnected on dispose. _gate guards _ice and _state
  * together and is released before any await or event. Only the end with the smaller id starts
  * negotiation in TryUpgradeAsync. The other end creates its session when the offer arrives through
  * HandleSignalAsync, and every signalling step travels over the server.
@@ -81,11 +81,11 @@ public sealed class PeerLink : IAsyncDisposable
 
     /// <summary>Sends an envelope to this peer over the fastest path currently open.</summary>
     public ValueTask SendAsync(SignalEnvelope envelope, CancellationToken cancellationToken = default)
-        => SendAsync(envelope, SendPath.Any, cancellationToken);
+        => SendAsync(envelope, SendPath.Automatic, cancellationToken);
 
     /// <summary>
-    /// Sends an envelope down a chosen path: <see cref="SendPath.Any"/> takes the direct link while it
-    /// is open (else the server), any other path keeps it on the server.
+    /// Sends an envelope down a chosen path: <see cref="SendPath.ForceRelay"/> keeps it on the server,
+    /// any other path takes the direct link's matching channel while it is open (else the server).
     /// </summary>
     public async ValueTask SendAsync(SignalEnvelope envelope, SendPath path, CancellationToken cancellationToken = default)
     {
@@ -96,9 +96,9 @@ public sealed class PeerLink : IAsyncDisposable
         IceSession? ice;
         using (_gate.EnterScope())
         {
-            // The session is read under the lock. A path other than Any, or any state other than
-            // Direct, yields null and sends the envelope through the server.
-            ice = path is SendPath.Any && _state is LinkState.Direct ? _ice : null;
+            // The session is read under the lock. ForceRelay, or any state other than Direct,
+            // yields null and sends the envelope through the server.
+            ice = path is not SendPath.ForceRelay && _state is LinkState.Direct ? _ice : null;
         }
 
         // IsOpen is checked again outside the lock because the chat channel can close after
@@ -107,7 +107,7 @@ public sealed class PeerLink : IAsyncDisposable
         {
             try
             {
-                await ice.SendAsync(envelope).ConfigureAwait(false);
+                await ice.SendAsync(envelope, path).ConfigureAwait(false);
                 return;
             }
             catch (Exception)
@@ -117,7 +117,7 @@ public sealed class PeerLink : IAsyncDisposable
             }
         }
 
-        // Reached for a non-Any path, a missing or closed session, or after a failed direct send.
+        // Reached for ForceRelay, a missing or closed session, or after a failed direct send.
         // Each envelope is therefore tried at most once per path.
         await _server.SendAsync(envelope, cancellationToken).ConfigureAwait(false);
     }
@@ -254,9 +254,9 @@ public sealed class PeerLink : IAsyncDisposable
         IceSession? stale;
         using (_gate.EnterScope())
         {
-            // Already relayed with no session means there is nothing to drop, and no StateChanged
-            // is raised.
-            if (_state is LinkState.Relayed && _ice is null)
+            // Already relayed with no session, or disposed, means there is nothing to drop, and no
+            // StateChanged is raised.
+            if (_state is LinkState.Relayed && _ice is null || _state is LinkState.Disconnected)
             {
                 return;
             }
@@ -282,8 +282,8 @@ public sealed class PeerLink : IAsyncDisposable
         {
             ice = _ice;
             _ice = null;
-            // After dispose, State reports Closed; no StateChanged is raised for this transition.
-            _state = LinkState.Closed;
+            // After dispose, State reports Disconnected; no StateChanged is raised for this transition.
+            _state = LinkState.Disconnected;
         }
 
         if (ice is not null)

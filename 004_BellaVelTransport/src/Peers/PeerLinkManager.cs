@@ -57,8 +57,8 @@ public sealed class PeerLinkManager : IAsyncDisposable
     /// <summary>The current link to every known peer.</summary>
     public IReadOnlyCollection<PeerLink> Links => [.. _links.Values];
 
-    /// <summary>Which path traffic to this peer is taking, or <see cref="LinkState.Closed"/> if unknown.</summary>
-    public LinkState StateOf(Guid peerId) => _links.TryGetValue(peerId, out var link) ? link.State : LinkState.Closed;
+    /// <summary>Which path traffic to this peer is taking, or <see cref="LinkState.Disconnected"/> if unknown.</summary>
+    public LinkState StateOf(Guid peerId) => _links.TryGetValue(peerId, out var link) ? link.State : LinkState.Disconnected;
 
     /// <summary>How a specific peer's current direct connection is reaching them, for the Peers diagnostics — or <c>null</c> where none exists.</summary>
     public LinkPath? PathOf(Guid peerId) => _links.TryGetValue(peerId, out var link) ? link.Path : null;

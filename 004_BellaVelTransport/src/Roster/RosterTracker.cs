@@ -142,7 +142,8 @@ public sealed class RosterTracker
                 Kind = existing.Kind,
                 ClientVersion = existing.ClientVersion,
                 StatusChangedUtcTicks = update.StatusChangedUtcTicks,
-                RemoteAddress = existing.RemoteAddress
+                RemoteAddress = existing.RemoteAddress,
+                ChannelIds = existing.ChannelIds
             };
             _entries[update.ClientId] = changed;
         }

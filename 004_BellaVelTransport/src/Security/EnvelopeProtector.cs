@@ -161,7 +161,7 @@ public sealed class EnvelopeProtector {
                 // An already-protected envelope passes through only if it was sealed under the
                 // current revision, so resending the same envelope is a no-op; a revision change
                 // makes the caller resend.
-                if (envelope.Protection == MessageProtection.Channel && envelope.ChannelRevision == grant.Revision) return;
+                if (envelope.Protection == MessageProtection.AesGcm && envelope.ChannelRevision == grant.Revision) return;
                 throw new InvalidOperationException("Channel access changed. Resend this message.");
             }
             // Channel id and revision are set before BindChannel so the bound data covers the
@@ -175,7 +175,7 @@ public sealed class EnvelopeProtector {
             if (envelope.Protection != MessageProtection.None) return;
             envelope.Payload = MessageCipher.Protect(_key, envelope.Payload, Bind(envelope));
         }
-        envelope.Protection = MessageProtection.Channel;
+        envelope.Protection = MessageProtection.AesGcm;
         }
     }
 
@@ -192,7 +192,7 @@ public sealed class EnvelopeProtector {
             // known to share, and decryption against the rebuilt bound fields.
             if (!_active ||
                 !ProtocolVersion.IsSupported(envelope.Version) ||
-                envelope.Protection != MessageProtection.Channel || envelope.To.Length != 1 ||
+                envelope.Protection != MessageProtection.AesGcm || envelope.To.Length != 1 ||
                 envelope.To[0] != _self ||
                 !_channels.TryGetValue(envelope.ChannelId, out ChannelGrant? grant) ||
                 grant.Revision != envelope.ChannelRevision ||

@@ -182,14 +182,14 @@ public sealed class FileTransferService : IAsyncDisposable
         // on the ordinary one.
         SendPath path = transfer.Size > _options.MaxDirectTransferBytes
             ? SendPath.BulkFile
-            : SendPath.Ordinary;
+            : SendPath.Automatic;
 
         try
         {
             await using var stream = File.OpenRead(transfer.SourcePath);
             while (await stream.ReadAsync(buffer, transfer.Cancellation.Token) is var read and > 0)
             {
-                while (path == SendPath.Ordinary
+                while (path == SendPath.Automatic
                     && link.BufferedBulkBytes > _options.MaxBufferedBytes)
                     await Task.Delay(15, transfer.Cancellation.Token);
 
@@ -450,7 +450,7 @@ public sealed class FileTransferService : IAsyncDisposable
 
     /// <summary>Sends one file-transfer payload to a single peer over its link.</summary>
     private async Task SendAsync<T>(T payload, Guid peerId,
-        CancellationToken cancellationToken, SendPath path = SendPath.Ordinary)
+        CancellationToken cancellationToken, SendPath path = SendPath.Automatic)
         where T : IPayload
     {
         var link = await _links.OpenLinkAsync(peerId);
