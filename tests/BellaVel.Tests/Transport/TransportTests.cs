@@ -81,7 +81,7 @@ public class TransportTests(ServerProcess server) : IClassFixture<ServerProcess>
         }
     }
 
-    private async Task<string> InviteAsync() => (await ManagementPipeClient.SendAsync(server.ServerId, new ManagementRequest
+    private static async Task<string> InviteAsync(ServerProcess server) => (await ManagementPipeClient.SendAsync(server.ServerId, new ManagementRequest
     {
         Operation = "CreateInvitation", InvitationMinutes = 60, ChannelIds = [ChannelRules.GeneralId]
     })).Invitation!.Token;
@@ -98,7 +98,7 @@ public class TransportTests(ServerProcess server) : IClassFixture<ServerProcess>
         Guid[] ids = [Guid.NewGuid(), Guid.NewGuid()];
         // Bob joins second with the smaller id, so he opens the direct link toward Ann.
         Array.Sort(ids);
-        using Device bob = new(ids[0], "Bob", await InviteAsync()), ann = new(ids[1], "Ann", await InviteAsync());
+        using Device bob = new(ids[0], "Bob", await InviteAsync(server)), ann = new(ids[1], "Ann", await InviteAsync(server));
         var pins = new FileCertificatePinStore(Path.Combine(_folder, "server-pins.json"));
         var annClient = await Client.ConnectAsync(ann.Options(server, direct: true), pins, Path.Combine(_folder, "ann"));
         Assert.True(CertificateFingerprint.Matches(server.Fingerprint, pins.GetPin($"127.0.0.1:{server.Port}")!));
@@ -135,7 +135,32 @@ public class TransportTests(ServerProcess server) : IClassFixture<ServerProcess>
             Assert.Equal(LinkState.Relayed, bobClient.Links.StateOf(ann.Id));
         }
         await Until(() => annClient.Roster.Find(bob.Id) is null);
+
         await annClient.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task AfterALostConnectionTheClientSignsInAgain()
+    {
+        await using var own = await ServerProcess.StartAsync();
+        using Device cy = new(Guid.NewGuid(), "Cy", await InviteAsync(own));
+        var client = await Client.ConnectAsync(cy.Options(own, direct: false), new FileCertificatePinStore(Path.Combine(_folder, "pins.json")), _folder);
+        var reconnected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.Server.Reconnected += (_, _) => reconnected.TrySetResult();
+        own.Process.Kill();
+        await own.Process.WaitForExitAsync();
+        using var restarted = ServerProcess.Launch(own.DataDirectory, own.Port, new());
+        try
+        {
+            await reconnected.Task.WaitAsync(TimeSpan.FromSeconds(45));
+            Assert.True(client.Server.IsConnected);
+        }
+        finally
+        {
+            restarted.Kill();
+            await restarted.WaitForExitAsync();
+            await client.DisposeAsync();
+        }
     }
 
     [Fact]
