@@ -4,7 +4,7 @@
  * over the server. The offerer calls CreateOfferAsync and later AcceptAnswer. The answerer calls
  * AcceptOfferAsync. Both ends then feed in candidates through AddRemoteCandidate. Two data
  * channels are carried: "chat", whose opening raises Opened, and "bulk". Outbound envelopes are
- * protected and serialized onto a channel chosen by payload kind. Inbound bytes surface through
+ * protected and serialized onto a channel chosen by the sender's lane. Inbound bytes surface through
  * EnvelopeReceived only after the sender, version, end-to-end policy and protector checks all
  * pass, and Failed reports a closed or failed connection.
  */
