@@ -98,7 +98,7 @@ public partial class App : Application
 
         Notifier.CustomSoundFolder = Path.Combine(settings.ResolvedFileRoot, "sounds");
         _client = new BellaVelClient(settings);
-        var model = _model = new MainViewModel(_client, settings);
+        var model = _model = new MainViewModel(_client, settings, Dispatcher);
         var window = new MainWindow(model, settings);
         MainWindow = window;
         if (profile is not null)

@@ -381,7 +381,7 @@ public sealed class BellaVelClient : IAsyncDisposable
 
         switch (envelope.Kind)
         {
-            case PayloadKind.Chat:
+            case PayloadKind.ChatMessage:
                 ChatMessage chat = envelope.Unpack<ChatMessage>();
                 ChatReceived?.Invoke(this, new ChatReceivedEventArgs(envelope.From, chat, envelope.SentUtc));
                 // Not awaited: the chat is already shown, and AcknowledgeAsync swallows its own

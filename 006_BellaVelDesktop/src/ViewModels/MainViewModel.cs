@@ -107,7 +107,7 @@ public sealed partial class MainViewModel : ObservableObject
     // instead, each read would allocate a brush of its own.
     private static readonly System.Windows.Media.Brush TranscriptNormal      = FrozenBrush(0x1E, 0x21, 0x27);
     /// <summary>
-    /// Shown when MyStatus is anything but Online.
+    /// Shown when MyStatus is anything but Available.
     /// </summary>
     private static readonly System.Windows.Media.Brush TranscriptUnavailable = FrozenBrush(0xB4, 0xB5, 0xB7);
 
@@ -143,18 +143,17 @@ public sealed partial class MainViewModel : ObservableObject
         _client     = client;
         _settings   = settings;
         _dispatcher = dispatcher;
+        PeerSearch  = new(Peers);
         // SendAsync checks readiness and sends only through these two settable delegates, so
         // replacing either changes what a send checks and calls without touching the client.
         MessageConnectionReady = () => _client.IsConnected;
         SendChat = (text, recipients, attachments) => _client.SendChatAsync(text, recipients, attachments);
-        // Drafts are kept per display name and client id; Load has to run before Restored is read
-        // just below.
-        _draft      = new DraftKeeper(_settings.DisplayName, client.ClientId);
-        _draft.Load();
+        // The one draft is kept in the settings folder and restored just below.
+        _draft      = new DraftKeeper(_settings.SettingsFolder);
 
         // Remembered from before the last time this was closed, if it was closed
         // while this identity had something typed, and nothing went out since.
-        if (_draft.Restored is { Length: > 0 } restored)
+        if (_draft.Restore() is { Length: > 0 } restored)
         {
             // Assigning Draft calls OnDraftChanged, which records the text with DraftKeeper and
             // then returns early because of this flag.
@@ -168,8 +167,8 @@ public sealed partial class MainViewModel : ObservableObject
             _interruptedAttachments  = [.. Pending];
         }
 
-        // History is kept per client id and is read later by LoadHistory.
-        _history    = new TranscriptHistory(client.ClientId);
+        // History is kept in the settings folder's history file and is read later by LoadHistory.
+        _history    = new TranscriptHistory(_settings.HistoryPath);
         _typingTimer = new System.Windows.Threading.DispatcherTimer { Interval = TypingIdle };
         _typingTimer.Tick += (_, _) => StopAnnouncingTyping();
         // Running with nothing announced, its first tick finds _announcedTyping false, stops the
@@ -189,12 +188,12 @@ public sealed partial class MainViewModel : ObservableObject
         // These events can be raised off the UI thread, and every handler passes its work to OnUi
         // before touching a collection or a bound property.
         client.ConnectionStatusChanged += OnConnectionStatusChanged;
-        client.TypingStateChanged     += OnTypingChanged;
+        client.TypingChanged          += OnTypingChanged;
         client.LinkStateChanged       += OnLinkStateChanged;
-        client.MessageConfirmationWaitStarted += OnMessageConfirmationWaitStarted;
-        client.MessageConfirmationWaitEnded   += OnMessageConfirmationWaitEnded;
-        client.MessageConfirmationsMissing    += OnMessageConfirmationsMissing;
-        client.Roster.RosterChanged   += OnRosterChanged;
+        client.AwaitingDelivery       += OnMessageConfirmationWaitStarted;
+        client.Delivered              += OnMessageConfirmationWaitEnded;
+        client.DeliveryUnconfirmed    += OnMessageConfirmationsMissing;
+        client.Roster.Changed         += OnRosterChanged;
         client.ChatReceived       += OnChatReceived;
         client.TransferProgress   += OnTransferProgress;
         client.FileReceived       += OnFileReceived;
@@ -229,14 +228,14 @@ public sealed partial class MainViewModel : ObservableObject
         == MessageBoxResult.Yes;
 
     public ObservableCollection<PeerViewModel>                Peers        { get; } = [];
-    public PeerSearchViewModel                                PeerSearch   { get; } = new();
+    public PeerSearchViewModel                                PeerSearch   { get; }
     public ObservableCollection<MessageViewModel>             Messages     { get; } = [];
     public ObservableCollection<PendingAttachmentViewModel>   Pending      { get; } = [];
     /// <summary>
     /// The fixed order the status choices are offered in.
     /// </summary>
     public IReadOnlyList<UserStatus>                          Statuses     { get; } =
-        [UserStatus.Online, UserStatus.DoNotDisturb, UserStatus.Away, UserStatus.Offline];
+        [UserStatus.Available, UserStatus.Busy, UserStatus.Away, UserStatus.Offline];
 
     public string MyName => _settings.DisplayName;
 
@@ -310,7 +309,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// change.
     /// </summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(TranscriptBackground))]
-    private UserStatus myStatus = UserStatus.Online;
+    private UserStatus myStatus = UserStatus.Available;
 
     private void OnConnectionStatusChanged(object? sender, string status)
         => OnUi(() => ConnectionStatus = status);
@@ -365,7 +364,7 @@ public sealed partial class MainViewModel : ObservableObject
                 + BellaVel.Core.Localization.UiText.L("Switching networks can cause this, like connecting or disconnecting a VPN.")));
         });
 
-    public System.Windows.Media.Brush? TranscriptBackground => MyStatus is UserStatus.Online
+    public System.Windows.Media.Brush? TranscriptBackground => MyStatus is UserStatus.Available
         ? TranscriptNormal : TranscriptUnavailable;
 
     /// <summary>Who this would go to, so choosing recipients is not a guessing game.</summary>
@@ -632,7 +631,7 @@ public sealed partial class MainViewModel : ObservableObject
                 DateTimeOffset.UtcNow,
                 OutgoingAudience(recipients),
                 submitted,
-                from: _settings.ClientId,
+                senderId: _settings.ClientId,
                 senderColor: _settings.Color,
                 fontFamily: _settings.FontFamily,
                 fontSize: _settings.FontSize);
@@ -993,7 +992,7 @@ public sealed partial class MainViewModel : ObservableObject
         OnUi(() =>
         {
             // Every entry, not just the one this event is about:
-            // Replaced is announced before it repopulates the roster list at all,
+            // Reset is announced before it repopulates the roster list at all,
             // so a cache kept current only per-change would still be empty for these.
             foreach (var entry in _client.Roster.Entries)
                 _knownNames[entry.ClientId] = entry.DisplayName;
@@ -1006,7 +1005,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 // The whole list is rebuilt from Entries, with ticks restored by client id; a peer
                 // missing from the new roster loses its tick with its row.
-                case Transport.Roster.RosterChange.Replaced:
+                case Transport.Roster.RosterChange.Reset:
                     // Kept across a reconnect: whoever re-announced is the
                     // same person they were a moment ago, and dropping this here
                     // would need the same choice made twice.
@@ -1074,7 +1073,7 @@ public sealed partial class MainViewModel : ObservableObject
                 e.SentUtc,
                 IncomingAudience(e.Message.AddressedTo),
                 e.Message.Attachments,
-                from: e.From,
+                senderId: e.From,
                 senderColor: from?.Color ?? 0x808080,
                 fontFamily: e.Message.FontFamily,
                 fontSize: e.Message.FontSize);
@@ -1115,7 +1114,7 @@ public sealed partial class MainViewModel : ObservableObject
                 return;
             attachment.Progress = e.Fraction;
             // State separates "finished sending" / "reassembled" from "in progress".
-            attachment.State = e.Direction == Transport.Transfers.TransferDirection.Download && e.Fraction >= 1
+            attachment.State = e.Direction == Transport.Transfers.TransferDirection.Incoming && e.Fraction >= 1
                 ? AttachmentState.Complete
                 : AttachmentState.Transferring;
         });

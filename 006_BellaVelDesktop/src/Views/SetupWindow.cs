@@ -535,7 +535,7 @@ public partial class SetupWindow : Window
                 throw new EnrollmentException(UiText.L("This client is registered to a different server. Use a manual invitation to explicitly replace its registration."));
             }
             // An approval-only server opens the manual invitation section.
-            if (challenge.Mode == EnrollmentMode.ApprovalOnly) ManualInvitationExpander.IsExpanded = true;
+            if (challenge.Mode == EnrollmentMode.ManagerApproval) ManualInvitationExpander.IsExpanded = true;
             // Create the server-specific device identity at first use, without prompting again.
             var deviceKey = WindowsDeviceKey.Load(_settings.SettingsFolder, challenge.ServerId, _settings.ClientId,
                 allowCreation: !_settings.DeviceEnrollmentComplete);
