@@ -11,7 +11,7 @@ namespace BellaVel.Desktop.Services;
 /// <summary>Words added through "Add to dictionary", compared without regard to case.</summary>
 public sealed class PersonalDictionary
 {
-    public const string FileName = "dictionary.txt";
+    private const string FileName = "dictionary.txt";
 
     /// <summary>Longer than any word; a longer token is something pasted, not a word.</summary>
     private const int MaxWordLength = 64;

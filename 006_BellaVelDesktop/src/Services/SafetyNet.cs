@@ -14,7 +14,7 @@ namespace BellaVel.Desktop.Services;
 /// <summary>Logs unhandled exceptions and keeps the draft.</summary>
 public sealed class SafetyNet
 {
-    public const string LogFileName = "error.log";
+    private const string LogFileName = "error.log";
 
     private readonly string _log;
     private readonly Func<bool> _mainWindowLoaded;
