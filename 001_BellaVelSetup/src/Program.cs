@@ -189,14 +189,14 @@ internal static class Program
             // exists, and otherwise with the hash from prepare.
             if ((saved.BaseHash is not null && saved.BaseHash != ComputeFileHash(root, "appsettings.json")) || (saved.InitializedProductionHash ?? saved.ProductionHash) != ComputeFileHash(root, "appsettings.Production.json"))
                 throw new InvalidOperationException("Configuration changed during setup. The server has not been started with unverified settings.");
-            var current = new ServerConfigurationStore().Load(executable, WindowsServiceManager.ReadEnvironment(), "");
+            var settings = new ServerConfigurationStore().Load(executable, WindowsServiceManager.ReadEnvironment(), "");
             // An upgrade must keep the port, data folder (compared ignoring case) and certificate
             // fingerprint recorded at prepare.
-            if (saved.ServiceInstalled && (current.Port != saved.Port || !current.DataDirectory.Equals(saved.DataDirectory, StringComparison.OrdinalIgnoreCase) || ServerDiagnostics.ReadFingerprint(current) != saved.Fingerprint))
+            if (saved.ServiceInstalled && (settings.Port != saved.Port || !settings.DataDirectory.Equals(saved.DataDirectory, StringComparison.OrdinalIgnoreCase) || ServerDiagnostics.ReadFingerprint(settings) != saved.Fingerprint))
                 throw new InvalidOperationException("Setup detected a change to the existing port/data/certificate. Restore the previous identity before starting.");
             if (!saved.ServiceInstalled)
             {
-                if (!current.HasPassphrase) throw new InvalidOperationException("A shared passphrase is required before installing the service.");
+                if (!settings.HasPassphrase) throw new InvalidOperationException("A shared passphrase is required before installing the service.");
                 await WindowsServiceManager.InstallAsync(executable);
             }
             // Runs for a fresh install or for an upgrade whose service was running; an upgrade of
@@ -206,7 +206,7 @@ internal static class Program
                 await WindowsServiceManager.ControlAsync(executable, "Start");
                 // The health check is given a copy of the loaded settings with ReadOnlyReason
                 // cleared.
-                var healthConfig = new ServerConfigurationSnapshot { ExecutablePath = current.ExecutablePath, BasePath = current.BasePath, ProductionPath = current.ProductionPath, Port = current.Port, DataDirectory = current.DataDirectory, HasPassphrase = current.HasPassphrase, ReadOnlyReason = "" };
+                var healthConfig = new ServerConfigurationSnapshot { ExecutablePath = settings.ExecutablePath, BasePath = settings.BasePath, ProductionPath = settings.ProductionPath, Port = settings.Port, DataDirectory = settings.DataDirectory, HasPassphrase = settings.HasPassphrase, ReadOnlyReason = "" };
                 var watch = Stopwatch.StartNew();
                 HealthResult health;
                 // The do-while always runs at least one check, then polls every 500 ms until the
