@@ -16,7 +16,8 @@ public static class WindowsServiceManager
 {
     /// <summary>The name the server registers under (AddWindowsService in the server's start).</summary>
     public const string ServiceName = "BellaVel Server";
-    private const int ServiceDoesNotExist = 1060;
+    /// <summary>sc.exe's exit code for a service that does not exist; an exit status outside Windows keeps its low byte.</summary>
+    private static readonly int ServiceDoesNotExist = OperatingSystem.IsWindows() ? 1060 : 1060 & 0xFF;
     private static readonly TimeSpan StateTimeout = TimeSpan.FromSeconds(60);
 
     /// <summary>
