@@ -51,7 +51,8 @@ public class ManagementTests(ServerProcess server) : IClassFixture<ServerProcess
             var header = new byte[4];
             BinaryPrimitives.WriteInt32LittleEndian(header, ManagementProtocol.MaximumFrameBytes + 1);
             await pipe.WriteAsync(header);
-            Assert.Equal(0, await pipe.ReadAsync(new byte[1]));
+            // The server closes the pipe: an end of stream, or a reset where the socket is torn down first.
+            try { Assert.Equal(0, await pipe.ReadAsync(new byte[1])); } catch (IOException) { }
         }
         Assert.True((await Send(new())).Success);
     }
