@@ -3,9 +3,11 @@
  * fingerprint, the hello handshake, and the envelopes that pass both ways afterwards. ConnectAsync
  * starts the hub and runs the handshake; HelloAccepted is applied in the receive handler itself,
  * so nothing the server sends right after it is missed. Incoming envelopes are checked (roster
- * kinds only from the server, end-to-end kinds unprotected) before EnvelopeReceived. After a
- * transport reconnect the channels are suspended and the handshake runs again before Reconnected.
- * DisposeAsync says Goodbye.
+ * kinds only from the server, end-to-end kinds unprotected) before EnvelopeReceived; those that
+ * arrive before anyone listens are kept for the first listener. After a transport reconnect the
+ * channels are suspended and the handshake runs again before Reconnected. A close that this client
+ * did not ask for (the manager ends sessions so that they sign in again with new channels, or the
+ * automatic reconnect gave up) starts the connection again the same way. DisposeAsync says Goodbye.
  */
 using System.Security.Cryptography.X509Certificates;
 using BellaVel.Core.Enrollment;
@@ -37,6 +39,11 @@ public sealed class ServerConnection : IAsyncDisposable
     private volatile bool _accepted;
     private RosterEntry[] _roster = [];
     private IceServerConfig[] _iceServers = [];
+    /// <summary>Envelopes that arrived while nobody listened, in order.</summary>
+    private readonly List<SignalEnvelope> _unheard = [];
+    private EventHandler<SignalEnvelope>? _envelopeReceived;
+    /// <summary>Cancelled when this client ends the connection itself, after which a close is final.</summary>
+    private readonly CancellationTokenSource _ending = new();
 
     public ServerConnection(TransportOptions options, ICertificatePinStore pins)
     {
@@ -70,12 +77,12 @@ public sealed class ServerConnection : IAsyncDisposable
             return Task.CompletedTask;
         };
         _hub.Reconnected += _ => ReconnectAsync();
-        _hub.Closed += error =>
+        _hub.Closed += async error =>
         {
             _accepted = false;
             _reply?.TrySetException(new ServerUnavailableException(error));
-            Closed?.Invoke(this, new TransportClosedEventArgs(error?.Message ?? "The connection was closed.", error));
-            return Task.CompletedTask;
+            if (!_ending.IsCancellationRequested) await RestartAsync();
+            else Closed?.Invoke(this, new TransportClosedEventArgs(error?.Message ?? "The connection was closed.", error));
         };
     }
 
@@ -91,11 +98,23 @@ public sealed class ServerConnection : IAsyncDisposable
     /// <summary>The ICE servers from the last accepted handshake.</summary>
     public IReadOnlyList<IceServerConfig> IceServers => _iceServers;
 
-    /// <summary>The peers present at the last accepted handshake.</summary>
+    /// <summary>The peers present at the last accepted handshake, with those who joined or left since.</summary>
     public IEnumerable<RosterEntry> InitialRoster => _roster;
 
-    /// <summary>A decrypted envelope from the server or relayed from a peer.</summary>
-    public event EventHandler<SignalEnvelope>? EnvelopeReceived;
+    /// <summary>A decrypted envelope from the server or relayed from a peer; the first handler also gets those that came before it.</summary>
+    public event EventHandler<SignalEnvelope>? EnvelopeReceived
+    {
+        add
+        {
+            lock (_unheard)
+            {
+                _envelopeReceived += value;
+                foreach (SignalEnvelope envelope in _unheard) value?.Invoke(this, envelope);
+                _unheard.Clear();
+            }
+        }
+        remove { lock (_unheard) _envelopeReceived -= value; }
+    }
     public event EventHandler? Reconnecting;
     /// <summary>Raised once the handshake after a reconnect has been accepted.</summary>
     public event EventHandler? Reconnected;
@@ -127,6 +146,7 @@ public sealed class ServerConnection : IAsyncDisposable
         catch (Exception)
         {
             // A refused attempt must not go on reconnecting in the background.
+            _ending.Cancel();
             await _hub.StopAsync(CancellationToken.None);
             if (_pinMismatch)
                 throw new CertificatePinMismatchException("The server certificate changed. Verify the change with your administrator. Saved trust has not been replaced.");
@@ -197,11 +217,29 @@ public sealed class ServerConnection : IAsyncDisposable
         catch (Exception error)
         {
             ReconnectFailed?.Invoke(this, error);
+            _ending.Cancel();
             // Not awaited: the hub is still inside its reconnect when this handler runs.
             _ = _hub.StopAsync();
             return;
         }
         Reconnected?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>Starts the hub again, waiting longer after each failure (up to 30 s), then runs the handshake as a reconnect does.</summary>
+    private async Task RestartAsync()
+    {
+        Reconnecting?.Invoke(this, EventArgs.Empty);
+        for (int attempt = 0; !_ending.IsCancellationRequested; attempt++)
+        {
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(Math.Min(30, 5 * attempt)), _ending.Token);
+                await _hub.StartAsync(_ending.Token);
+            }
+            catch (Exception) { continue; }
+            await ReconnectAsync();
+            return;
+        }
     }
 
     private void OnReceive(SignalEnvelope envelope)
@@ -227,9 +265,21 @@ public sealed class ServerConnection : IAsyncDisposable
             if (PayloadPolicy.IsEndToEnd(envelope.Kind)) Undecipherable?.Invoke(this, envelope.Kind);
             return;
         }
-        if (envelope.Kind == PayloadKind.PeerJoined) Protector.UpdatePeer(envelope.Unpack<PeerJoined>().Entry);
-        else if (envelope.Kind == PayloadKind.PeerLeft) Protector.RemovePeer(envelope.Unpack<PeerLeft>().ClientId);
-        EnvelopeReceived?.Invoke(this, envelope);
+        if (envelope.Kind == PayloadKind.PeerJoined && envelope.Unpack<PeerJoined>().Entry is var joined)
+        {
+            Protector.UpdatePeer(joined);
+            _roster = [.. _roster.Where(entry => entry.ClientId != joined.ClientId), joined];
+        }
+        else if (envelope.Kind == PayloadKind.PeerLeft && envelope.Unpack<PeerLeft>().ClientId is var left)
+        {
+            Protector.RemovePeer(left);
+            _roster = [.. _roster.Where(entry => entry.ClientId != left)];
+        }
+        lock (_unheard)
+        {
+            if (_envelopeReceived is null) _unheard.Add(envelope);
+            else _envelopeReceived(this, envelope);
+        }
     }
 
     /// <summary>Installs what the server granted before the next envelope is read.</summary>
@@ -265,6 +315,7 @@ public sealed class ServerConnection : IAsyncDisposable
     /// <summary>Says Goodbye when authenticated, then stops the hub.</summary>
     public async ValueTask DisposeAsync()
     {
+        _ending.Cancel();
         if (IsConnected)
         {
             _accepted = false;

@@ -68,6 +68,8 @@ public class TransportTests(ServerProcess server) : IClassFixture<ServerProcess>
         {
             var server = new ServerConnection(options, pins);
             await server.ConnectAsync();
+            // The desktop client builds its link manager a moment after connecting; nothing that arrives meanwhile may be lost.
+            await Task.Delay(500);
             var client = new Client(server, options, folder);
             await client.Links.StartAsync();
             return client;
@@ -86,9 +88,9 @@ public class TransportTests(ServerProcess server) : IClassFixture<ServerProcess>
         Operation = "CreateInvitation", InvitationMinutes = 60, ChannelIds = [ChannelRules.GeneralId]
     })).Invitation!.Token;
 
-    private static async Task Until(Func<bool> condition)
+    private static async Task Until(Func<bool> condition, int seconds = 20)
     {
-        for (var deadline = DateTime.UtcNow.AddSeconds(20); !condition(); await Task.Delay(50))
+        for (var deadline = DateTime.UtcNow.AddSeconds(seconds); !condition(); await Task.Delay(50))
             Assert.True(DateTime.UtcNow < deadline, "Timed out waiting.");
     }
 
@@ -96,9 +98,10 @@ public class TransportTests(ServerProcess server) : IClassFixture<ServerProcess>
     public async Task TwoClientsSeeEachOtherComeAndGoAndExchangePresenceChatsAndAFile()
     {
         Guid[] ids = [Guid.NewGuid(), Guid.NewGuid()];
-        // Bob joins second with the smaller id, so he opens the direct link toward Ann.
+        // Ann, already there, has the smaller id: she offers Bob the direct link as soon as he joins,
+        // before his link manager listens, and his connection keeps the offer for it.
         Array.Sort(ids);
-        using Device bob = new(ids[0], "Bob", await InviteAsync(server)), ann = new(ids[1], "Ann", await InviteAsync(server));
+        using Device ann = new(ids[0], "Ann", await InviteAsync(server)), bob = new(ids[1], "Bob", await InviteAsync(server));
         var pins = new FileCertificatePinStore(Path.Combine(_folder, "server-pins.json"));
         var annClient = await Client.ConnectAsync(ann.Options(server, direct: true), pins, Path.Combine(_folder, "ann"));
         Assert.True(CertificateFingerprint.Matches(server.Fingerprint, pins.GetPin($"127.0.0.1:{server.Port}")!));
@@ -140,19 +143,25 @@ public class TransportTests(ServerProcess server) : IClassFixture<ServerProcess>
     }
 
     [Fact]
-    public async Task AfterALostConnectionTheClientSignsInAgain()
+    public async Task AfterALostConnectionOrOneTheManagerEndedTheClientSignsInAgain()
     {
         await using var own = await ServerProcess.StartAsync();
         using Device cy = new(Guid.NewGuid(), "Cy", await InviteAsync(own));
         var client = await Client.ConnectAsync(cy.Options(own, direct: false), new FileCertificatePinStore(Path.Combine(_folder, "pins.json")), _folder);
-        var reconnected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        client.Server.Reconnected += (_, _) => reconnected.TrySetResult();
+        var reconnects = 0;
+        client.Server.Reconnected += (_, _) => Interlocked.Increment(ref reconnects);
         own.Process.Kill();
         await own.Process.WaitForExitAsync();
         using var restarted = ServerProcess.Launch(own.DataDirectory, own.Port, new());
         try
         {
-            await reconnected.Task.WaitAsync(TimeSpan.FromSeconds(45));
+            await Until(() => reconnects == 1, 45);
+            // Changing a device's channels ends every session, so that each signs in again with its new grants.
+            await ManagementPipeClient.SendAsync(own.ServerId, new ManagementRequest
+            {
+                Operation = "SetDeviceChannels", DeviceId = cy.Id, ChannelIds = [ChannelRules.GeneralId]
+            });
+            await Until(() => reconnects == 2);
             Assert.True(client.Server.IsConnected);
         }
         finally
