@@ -307,6 +307,15 @@ public sealed partial class PeerViewModel : ObservableObject
         : $"{LinkPath.Local} <-> {LinkPath.Remote} over {LinkPath.Protocol}";
 
     /// <summary>
+    /// The hover card the roster row shows as its tooltip: name, status and for how long, the
+    /// client, the address, and how the link runs. Lines with nothing to say are left out.
+    /// </summary>
+    public string ConnectionDetails => string.Join("\n", new[]
+    {
+        $"{DisplayName} {StatusQuoted} {StatusDuration}".TrimEnd(), KindAndVersion, AddressText, ConnectionText, LinkRouteText, LinkPathText,
+    }.Where(line => line.Length > 0));
+
+    /// <summary>
     /// Raises notices for every derived hover card value, including the ones that no setter covers.
     /// StatusDuration depends on the current time and goes stale between calls, so calling this
     /// again is what advances the shown duration.
@@ -324,6 +333,7 @@ public sealed partial class PeerViewModel : ObservableObject
         OnPropertyChanged(nameof(HasLinkPath));
         OnPropertyChanged(nameof(LinkRouteText));
         OnPropertyChanged(nameof(LinkPathText));
+        OnPropertyChanged(nameof(ConnectionDetails));
     }
 
     /// <summary>
