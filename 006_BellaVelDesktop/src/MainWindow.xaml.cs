@@ -86,6 +86,8 @@ namespace BellaVel.Desktop {
             _away = new AwayWatcher(Dispatcher, () => _model.MyStatus, status => _model.SetStatusCommand.Execute(status));
             _model.IncomingMessage += OnIncomingMessage;
             _model.PeerConnected += OnPeerConnected;
+            // A send refused or failed is told in a desktop notice, as a send with no recipients is.
+            _model.SendNotice = DesktopAlert.Show;
             DesktopAlert.AlertClicked += (_, _) => Notifier.Restore(this);
             // The user is back: clear any alerts still on screen.
             Activated += (_, _) => { _model.MarkRead(); DesktopAlert.DismissAll(); FocusCompose(true); };
@@ -502,7 +504,8 @@ namespace BellaVel.Desktop {
             if (dialog.ShowDialog() != true) return;
             if (dialog.EnrollmentChanged) {
                 // A changed enrollment restarts the client instead of applying the values in
-                // place.
+                // place; like an update install, it closes this window for real.
+                _quitting = true;
                 await ((App)Application.Current).RestartClientAsync();
             } else {
                 // Other changes apply live: the color dot, appearance, Topmost and spelling are

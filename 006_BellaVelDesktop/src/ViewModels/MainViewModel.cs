@@ -1024,6 +1024,10 @@ public sealed partial class MainViewModel : ObservableObject
                 case Transport.Roster.RosterChange.Added:
                     if (e.Entry is not null)
                     {
+                        // A peer that joins again without its leave having been seen replaces its
+                        // old row rather than getting a second one.
+                        if (Find(e.Entry.ClientId) is { } stale)
+                            Peers.Remove(stale);
                         // A newly added peer always starts unticked.
                         Peers.Add(new PeerViewModel(e.Entry, _client.ChannelsFor(e.Entry.ClientId))
                             { LinkState = _client.LinkStateOf(e.Entry.ClientId),
@@ -1102,7 +1106,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Only download progress is ever marked Complete; an upload at fraction 1 stays Transferring.
+    /// A download or an upload at fraction 1 is marked Complete; anything less is Transferring.
     /// </summary>
     private void OnTransferProgress(object? sender, Transport.Transfers.TransferProgressEventArgs e)
     {
@@ -1114,7 +1118,7 @@ public sealed partial class MainViewModel : ObservableObject
                 return;
             attachment.Progress = e.Fraction;
             // State separates "finished sending" / "reassembled" from "in progress".
-            attachment.State = e.Direction == Transport.Transfers.TransferDirection.Incoming && e.Fraction >= 1
+            attachment.State = e.Fraction >= 1
                 ? AttachmentState.Complete
                 : AttachmentState.Transferring;
         });
