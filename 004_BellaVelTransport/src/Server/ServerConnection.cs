@@ -44,6 +44,8 @@ public sealed class ServerConnection : IAsyncDisposable
     private EventHandler<SignalEnvelope>? _envelopeReceived;
     /// <summary>Cancelled when this client ends the connection itself, after which a close is final.</summary>
     private readonly CancellationTokenSource _ending = new();
+    /// <summary>Set once ConnectAsync has signed in; a close before that is the attempt's own failure.</summary>
+    private bool _signedIn;
 
     public ServerConnection(TransportOptions options, ICertificatePinStore pins)
     {
@@ -81,7 +83,7 @@ public sealed class ServerConnection : IAsyncDisposable
         {
             _accepted = false;
             _reply?.TrySetException(new ServerUnavailableException(error));
-            if (!_ending.IsCancellationRequested) await RestartAsync();
+            if (_signedIn && !_ending.IsCancellationRequested) await RestartAsync();
             else Closed?.Invoke(this, new TransportClosedEventArgs(error?.Message ?? "The connection was closed.", error));
         };
     }
@@ -142,11 +144,11 @@ public sealed class ServerConnection : IAsyncDisposable
         {
             await _hub.StartAsync(cancellationToken);
             await HandshakeAsync(cancellationToken);
+            _signedIn = true;
         }
         catch (Exception)
         {
             // A refused attempt must not go on reconnecting in the background.
-            _ending.Cancel();
             await _hub.StopAsync(CancellationToken.None);
             if (_pinMismatch)
                 throw new CertificatePinMismatchException("The server certificate changed. Verify the change with your administrator. Saved trust has not been replaced.");
