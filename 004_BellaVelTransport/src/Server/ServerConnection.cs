@@ -150,8 +150,7 @@ public sealed class ServerConnection : IAsyncDisposable
         {
             // A refused attempt must not go on reconnecting in the background.
             await _hub.StopAsync(CancellationToken.None);
-            if (_pinMismatch)
-                throw new CertificatePinMismatchException("The server certificate changed. Verify the change with your administrator. Saved trust has not been replaced.");
+            if (_pinMismatch) throw CertificateChanged();
             throw;
         }
     }
@@ -238,11 +237,21 @@ public sealed class ServerConnection : IAsyncDisposable
                 await Task.Delay(TimeSpan.FromSeconds(Math.Min(30, 5 * attempt)), _ending.Token);
                 await _hub.StartAsync(_ending.Token);
             }
-            catch (Exception) { continue; }
+            catch (Exception) when (!_pinMismatch) { continue; }
+            catch (Exception)
+            {
+                // A changed certificate is final here too: retrying would only meet it again.
+                ReconnectFailed?.Invoke(this, CertificateChanged());
+                _ending.Cancel();
+                return;
+            }
             await ReconnectAsync();
             return;
         }
     }
+
+    private static CertificatePinMismatchException CertificateChanged() =>
+        new("The server certificate changed. Verify the change with your administrator. Saved trust has not been replaced.");
 
     private void OnReceive(SignalEnvelope envelope)
     {
