@@ -26,16 +26,18 @@ public sealed class BellaVelResolver : IFormatterResolver
     /// <summary>Writes the enum as its number and refuses to read a number it does not name.</summary>
     private sealed class DefinedEnumFormatter<T> : IMessagePackFormatter<T> where T : struct, Enum
     {
+        /// <summary>Every value the enum names, by its number, worked out once per enum type.</summary>
+        private static readonly Dictionary<long, T> Defined =
+            Enum.GetValues<T>().DistinctBy(v => Convert.ToInt64(v)).ToDictionary(v => Convert.ToInt64(v));
+
         public void Serialize(ref MessagePackWriter writer, T value, MessagePackSerializerOptions options) =>
             writer.Write(Convert.ToInt64(value));
 
         public T Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
         {
             long number = reader.ReadInt64();
-            // A number too wide for the enum's own type comes back changed, so it fails too.
-            object value = Enum.ToObject(typeof(T), number);
-            return Convert.ToInt64(value) == number && Enum.IsDefined(typeof(T), value)
-                ? (T)value
+            return Defined.TryGetValue(number, out T value)
+                ? value
                 : throw new MessagePackSerializationException($"{number} is not a defined {typeof(T).Name}.");
         }
     }

@@ -255,7 +255,7 @@ public sealed class IceSession : IAsyncDisposable
     /// <remarks>
     /// The channel is chosen by the caller's lane, not by which end of the connection is speaking.
     /// </remarks>
-    public ValueTask SendAsync(SignalEnvelope envelope, SendPath path = SendPath.Automatic)
+    public ValueTask SendAsync(SignalEnvelope envelope, SendPath path)
     {
         // Only the BulkFile lane goes on the bulk channel; every other send, including small control
         // payloads, shares the chat channel.

@@ -46,6 +46,8 @@ public sealed class ServerConnection : IAsyncDisposable
     private readonly CancellationTokenSource _ending = new();
     /// <summary>Set once ConnectAsync has signed in; a close before that is the attempt's own failure.</summary>
     private bool _signedIn;
+    /// <summary>The passphrase key, derived at the first handshake and kept for the reconnects.</summary>
+    private byte[]? _authKey;
 
     public ServerConnection(TransportOptions options, ICertificatePinStore pins)
     {
@@ -188,7 +190,7 @@ public sealed class ServerConnection : IAsyncDisposable
         byte[] challengeBytes = DeviceProof.Challenge(challenge.ServerId, _options.ClientId, challenge.Nonce, _observed);
         await ExchangeAsync(new HelloResponse
         {
-            Proof = SharedSecret.ComputeProof(SharedSecret.DeriveKey(_options.Passphrase ?? ""), challenge.Nonce, _observed),
+            Proof = SharedSecret.ComputeProof(_authKey ??= SharedSecret.DeriveKey(_options.Passphrase ?? ""), challenge.Nonce, _observed),
             DeviceSignature = _options.SignDeviceChallenge?.Invoke(challengeBytes) ?? [],
         }, PayloadKind.HelloAccepted, cancellationToken);
         if (_options.DeviceEnrollmentAccepted is { } accepted) await accepted();
@@ -240,9 +242,12 @@ public sealed class ServerConnection : IAsyncDisposable
             catch (Exception) when (!_pinMismatch) { continue; }
             catch (Exception)
             {
-                // A changed certificate is final here too: retrying would only meet it again.
-                ReconnectFailed?.Invoke(this, CertificateChanged());
+                // A changed certificate is final here too: retrying would only meet it again. The hub
+                // never started, so the close is reported here, as a failed reconnect ends in one.
+                var changed = CertificateChanged();
+                ReconnectFailed?.Invoke(this, changed);
                 _ending.Cancel();
+                Closed?.Invoke(this, new TransportClosedEventArgs(changed.Message, changed));
                 return;
             }
             await ReconnectAsync();

@@ -34,8 +34,13 @@ public sealed class WindowsDeviceKey
     {
         var path = Path.Combine(folder, "device-keys", $"{serverId:N}-{clientId:N}.key");
         byte[] entropy = [.. serverId.ToByteArray(), .. clientId.ToByteArray()];
+        bool exists = File.Exists(path);
+        if (!exists && !allowCreation)
+        {
+            throw new EnrollmentException("This PC's device key is missing. Apply a new invitation in Setup to enroll this PC again.");
+        }
         var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        if (File.Exists(path))
+        if (exists)
         {
             try
             {
@@ -43,13 +48,10 @@ public sealed class WindowsDeviceKey
             }
             catch (CryptographicException)
             {
+                key.Dispose();
                 throw new EnrollmentException("This PC's device key cannot be read. Apply a new invitation in Setup to enroll this PC again.");
             }
             return new WindowsDeviceKey(key);
-        }
-        if (!allowCreation)
-        {
-            throw new EnrollmentException("This PC's device key is missing. Apply a new invitation in Setup to enroll this PC again.");
         }
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var temporary = path + ".tmp";
