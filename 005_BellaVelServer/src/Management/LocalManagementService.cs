@@ -2,14 +2,14 @@
  * Serves Server Manager on this machine through a named pipe whose name comes from the server id.
  * Each connection carries one ManagementRequest frame; the answer from DeviceAdministration goes
  * back as one ManagementResponse frame and the connection closes. Requests are handled one at a
- * time. On Windows only the administrators and the account the service runs as may open the pipe;
- * elsewhere only the current user may.
+ * time; the next pipe instance is listening before the connected one closes. On Windows only the
+ * administrators and the account the service runs as may open the pipe; elsewhere only the
+ * current user may.
  */
 using System.IO.Pipes;
 using System.Runtime.Versioning;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using System.Text.Json;
 using BellaVel.Core.Management;
 using BellaVel.Server.Devices;
 
@@ -34,30 +34,42 @@ public sealed class LocalManagementService : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         var name = ManagementProtocol.PipeName(_registry.ServerId);
-        while (!stoppingToken.IsCancellationRequested)
+        var listening = CreatePipe(name);
+        try
         {
-            await using var pipe = CreatePipe(name);
-            await pipe.WaitForConnectionAsync(stoppingToken);
-            try
+            while (!stoppingToken.IsCancellationRequested)
             {
-                var request = await ManagementProtocol.ReadAsync<ManagementRequest>(pipe, stoppingToken);
-                var response = await _administration.HandleAsync(request, stoppingToken);
-                await ManagementProtocol.WriteAsync(pipe, response, stoppingToken);
+                await listening.WaitForConnectionAsync(stoppingToken);
+                await using var pipe = listening;
+                // The next instance listens before this one closes, so that a client right behind
+                // this one finds the pipe.
+                listening = CreatePipe(name);
+                try
+                {
+                    var request = await ManagementProtocol.ReadAsync<ManagementRequest>(pipe, stoppingToken);
+                    var response = await _administration.HandleAsync(request, stoppingToken);
+                    await ManagementProtocol.WriteAsync(pipe, response, stoppingToken);
+                }
+                catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
+                {
+                    // Whatever fails while one connection is served (a client that hangs up early,
+                    // a malformed frame, a request the handler cannot carry out) loses only that
+                    // connection.
+                    _logger.LogWarning("A management connection failed: {Error}", ex.Message);
+                }
             }
-            catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException)
-            {
-                // A client that hangs up early or sends a malformed frame loses only its own
-                // connection.
-                _logger.LogWarning("A management connection failed: {Error}", ex.Message);
-            }
+        }
+        finally
+        {
+            await listening.DisposeAsync();
         }
     }
 
     private static NamedPipeServerStream CreatePipe(string name) =>
         OperatingSystem.IsWindows()
-            ? NamedPipeServerStreamAcl.Create(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
+            ? NamedPipeServerStreamAcl.Create(name, PipeDirection.InOut, 2, PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous, 0, 0, WindowsRules())
-            : new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
+            : new NamedPipeServerStream(name, PipeDirection.InOut, 2, PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 
     [SupportedOSPlatform("windows")]

@@ -45,15 +45,29 @@ public class ManagementTests(ServerProcess server) : IClassFixture<ServerProcess
         Assert.Equal("Unsupported management operation.", (await Send(new() { Operation = "Shutdown" })).Error);
         Assert.Contains("cannot be deleted", (await Send(new() { Operation = "DeleteChannel", ChannelId = ChannelRules.GeneralId })).Error);
 
-        await using (var pipe = new NamedPipeClientStream(".", ManagementProtocol.PipeName(server.ServerId), PipeDirection.InOut, PipeOptions.CurrentUserOnly))
-        {
-            await pipe.ConnectAsync(30_000);
-            var header = new byte[4];
-            BinaryPrimitives.WriteInt32LittleEndian(header, ManagementProtocol.MaximumFrameBytes + 1);
-            await pipe.WriteAsync(header);
-            // The server closes the pipe: an end of stream, or a reset where the socket is torn down first.
-            try { Assert.Equal(0, await pipe.ReadAsync(new byte[1])); } catch (IOException) { }
-        }
+        var header = new byte[4];
+        BinaryPrimitives.WriteInt32LittleEndian(header, ManagementProtocol.MaximumFrameBytes + 1);
+        await SendRawAsync(header);
         Assert.True((await Send(new())).Success);
+    }
+
+    [Fact]
+    public async Task ARequestThatFailsInTheHandlerLosesOnlyItsOwnConnection()
+    {
+        var body = """{"Operation":"SetEnrollmentPolicy","EnrollmentMode":1,"JoinCode":null}"""u8.ToArray();
+        var header = new byte[4];
+        BinaryPrimitives.WriteInt32LittleEndian(header, body.Length);
+        await SendRawAsync([.. header, .. body]);
+        Assert.True((await Send(new())).Success);
+    }
+
+    /// <summary>Writes bytes on the pipe as they are and waits until the server closes it.</summary>
+    private async Task SendRawAsync(byte[] frame)
+    {
+        await using var pipe = new NamedPipeClientStream(".", ManagementProtocol.PipeName(server.ServerId), PipeDirection.InOut, PipeOptions.CurrentUserOnly);
+        await pipe.ConnectAsync(30_000);
+        await pipe.WriteAsync(frame);
+        // The server closes the pipe: an end of stream, or a reset where the socket is torn down first.
+        try { Assert.Equal(0, await pipe.ReadAsync(new byte[1])); } catch (IOException) { }
     }
 }
