@@ -26,6 +26,7 @@ public sealed class ServerProcess : IAsyncLifetime, IAsyncDisposable
 
     private readonly StringBuilder _output = new();
     private int _disposed;
+    private string? _fingerprint;
 
     public ServerProcess() : this([]) { }
 
@@ -46,13 +47,14 @@ public sealed class ServerProcess : IAsyncLifetime, IAsyncDisposable
     public Uri BaseAddress => new($"https://127.0.0.1:{Port}/");
     public string Output { get { lock (_output) return _output.ToString(); } }
     public Guid ServerId => Guid.ParseExact(File.ReadAllText(Path.Combine(DataDirectory, ManagementProtocol.IdentityFileName)).Trim(), "N");
-    /// <summary>The fingerprint of the certificate in the data folder, which clients pin.</summary>
+    /// <summary>The fingerprint of the certificate in the data folder, which clients pin; read once.</summary>
     public string Fingerprint
     {
         get
         {
+            if (_fingerprint is not null) return _fingerprint;
             using var certificate = X509CertificateLoader.LoadPkcs12FromFile(Path.Combine(DataDirectory, "bellavel-server.pfx"), null);
-            return CertificateFingerprint.Compute(certificate);
+            return _fingerprint = CertificateFingerprint.Compute(certificate);
         }
     }
 
@@ -104,8 +106,8 @@ public sealed class ServerProcess : IAsyncLifetime, IAsyncDisposable
     };
 
     /// <summary>True for this server's own certificate, the one that clients pin.</summary>
-    public bool IsServerCertificate(X509Certificate? certificate) => certificate is not null &&
-        CertificateFingerprint.Matches(CertificateFingerprint.Compute(new X509Certificate2(certificate)), Fingerprint);
+    public bool IsServerCertificate(X509Certificate? certificate) => certificate is X509Certificate2 presented &&
+        CertificateFingerprint.Matches(CertificateFingerprint.Compute(presented), Fingerprint);
 
     /// <summary>
     /// Enrolls a device through /enrollment/challenge and /enrollment/complete, signed with
