@@ -30,8 +30,9 @@ public class EnrollmentTests
         var fourth = await server.EnrollAsync(key, Guid.NewGuid(), "Dee");
         Assert.Equal("rejected", fourth.State);
         Assert.Contains("seats are allocated", fourth.Message);
-        var invitation = await ManagementPipeClient.SendAsync(server.ServerId, new() { Operation = "CreateInvitation", ChannelIds = [ChannelRules.GeneralId] });
-        Assert.Contains("seats are allocated", invitation.Error);
+        var invitation = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            server.ManageAsync(new() { Operation = "CreateInvitation", ChannelIds = [ChannelRules.GeneralId] }));
+        Assert.Contains("seats are allocated", invitation.Message);
     }
 
     [Fact]
@@ -39,7 +40,7 @@ public class EnrollmentTests
     {
         await using var server = await ServerProcess.StartAsync();
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        Task<ManagementResponse> Manage(ManagementRequest request) => ManagementPipeClient.SendAsync(server.ServerId, request);
+        Task<ManagementResponse> Manage(ManagementRequest request) => server.ManageAsync(request);
 
         await Manage(new() { Operation = "SetEnrollmentPolicy", EnrollmentMode = EnrollmentMode.JoinCode, JoinCode = "join-code-42" });
         Assert.Contains("join code does not match", (await server.EnrollAsync(key, Guid.NewGuid(), "Ann", "wrong-code")).Message);

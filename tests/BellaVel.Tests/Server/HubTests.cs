@@ -104,7 +104,7 @@ public class HubTests
         await annSecond.ReceiveAsync<HelloAccepted>();
         await annFirst.Closed.Task.WaitAsync(Wait);
 
-        await ManagementPipeClient.SendAsync(server.ServerId, new()
+        await server.ManageAsync(new()
         {
             Operation = "EditChannel", ChannelId = ChannelRules.GeneralId, ChannelName = "Everyone"
         });

@@ -13,7 +13,10 @@ namespace BellaVel.Tests.Server;
 
 public class ManagementTests(ServerProcess server) : IClassFixture<ServerProcess>
 {
-    private Task<ManagementResponse> Send(ManagementRequest request) => ManagementPipeClient.SendAsync(server.ServerId, request);
+    private Task<ManagementResponse> Send(ManagementRequest request) => server.ManageAsync(request);
+
+    /// <summary>A refused request: the management client throws with the server's message.</summary>
+    private Task<InvalidOperationException> Refused(ManagementRequest request) => Assert.ThrowsAsync<InvalidOperationException>(() => Send(request));
 
     [Fact]
     public async Task PipeClientGetsStatusCreatesChannelAndInvitationSetsPolicyAndAnUnsignedLicenseIsRefused()
@@ -33,17 +36,16 @@ public class ManagementTests(ServerProcess server) : IClassFixture<ServerProcess
         var claims = JsonSerializer.SerializeToUtf8Bytes(new { product = "BellaVel", schemaVersion = 1, serverId = server.ServerId,
             seats = 100, revision = 1, testMode = false, kind = "purchased", licensee = "Nobody", issuedUtc = DateTimeOffset.UtcNow });
         var unsigned = JsonSerializer.Serialize(new { payload = Convert.ToBase64String(claims), signature = "" });
-        var refused = await Send(new() { Operation = "ImportCapacityLicense", CapacityLicenseJson = unsigned });
-        Assert.False(refused.Success);
-        Assert.Contains("signature does not verify", refused.Error);
+        var refused = await Refused(new() { Operation = "ImportCapacityLicense", CapacityLicenseJson = unsigned });
+        Assert.Contains("signature does not verify", refused.Message);
         Assert.Equal(3, (await Send(new())).Status!.Capacity);
     }
 
     [Fact]
     public async Task UnknownOperationsProtectedChannelsAndMalformedFramesAreRefused()
     {
-        Assert.Equal("Unsupported management operation.", (await Send(new() { Operation = "Shutdown" })).Error);
-        Assert.Contains("cannot be deleted", (await Send(new() { Operation = "DeleteChannel", ChannelId = ChannelRules.GeneralId })).Error);
+        Assert.Equal("Unsupported management operation.", (await Refused(new() { Operation = "Shutdown" })).Message);
+        Assert.Contains("cannot be deleted", (await Refused(new() { Operation = "DeleteChannel", ChannelId = ChannelRules.GeneralId })).Message);
 
         var header = new byte[4];
         BinaryPrimitives.WriteInt32LittleEndian(header, ManagementProtocol.MaximumFrameBytes + 1);

@@ -17,6 +17,7 @@ using BellaVel.Core.Enrollment;
 using BellaVel.Core.Management;
 using BellaVel.Core.Protocol;
 using BellaVel.Core.Security;
+using BellaVel.ServerManager.Services;
 
 namespace BellaVel.Tests.Support;
 
@@ -96,6 +97,10 @@ public sealed class ServerProcess : IAsyncLifetime, IAsyncDisposable
             catch (HttpRequestException) { }
         }
     }
+
+    /// <summary>Sends a request on this server's management pipe as Server Manager does; a refusal throws with the server's message.</summary>
+    public Task<ManagementResponse> ManageAsync(ManagementRequest request) =>
+        LocalManagementClient.SendAsync(ServerAssembly, DataDirectory, Fingerprint, request);
 
     /// <summary>An HTTPS client for this server that trusts only the certificate in its data folder.</summary>
     public HttpClient CreateHttpClient() => new(CreateHandler()) { BaseAddress = BaseAddress };

@@ -83,7 +83,7 @@ public class TransportTests(ServerProcess server) : IClassFixture<ServerProcess>
         }
     }
 
-    private static async Task<string> InviteAsync(ServerProcess server) => (await ManagementPipeClient.SendAsync(server.ServerId, new ManagementRequest
+    private static async Task<string> InviteAsync(ServerProcess server) => (await server.ManageAsync(new ManagementRequest
     {
         Operation = "CreateInvitation", InvitationMinutes = 60, ChannelIds = [ChannelRules.GeneralId]
     })).Invitation!.Token;
@@ -157,7 +157,7 @@ public class TransportTests(ServerProcess server) : IClassFixture<ServerProcess>
         {
             await Until(() => reconnects == 1, 45);
             // Changing a device's channels ends every session, so that each signs in again with its new grants.
-            await ManagementPipeClient.SendAsync(own.ServerId, new ManagementRequest
+            await own.ManageAsync(new ManagementRequest
             {
                 Operation = "SetDeviceChannels", DeviceId = cy.Id, ChannelIds = [ChannelRules.GeneralId]
             });
