@@ -6,7 +6,6 @@
  */
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -18,6 +17,8 @@ using BellaVel.Core.Management;
 using BellaVel.Core.Protocol;
 using BellaVel.Core.Security;
 using BellaVel.ServerManager.Services;
+using BellaVel.Transport.Security;
+using BellaVel.Transport.Server;
 
 namespace BellaVel.Tests.Support;
 
@@ -114,25 +115,21 @@ public sealed class ServerProcess : IAsyncLifetime, IAsyncDisposable
     public bool IsServerCertificate(X509Certificate? certificate) => certificate is X509Certificate2 presented &&
         CertificateFingerprint.Matches(CertificateFingerprint.Compute(presented), Fingerprint);
 
+    /// <summary>The certificate pins of the clients that tests connect to this server, kept in its data folder.</summary>
+    public FileCertificatePinStore Pins => new(Path.Combine(DataDirectory, "client-pins.json"));
+
     /// <summary>
-    /// Enrolls a device through /enrollment/challenge and /enrollment/complete, signed with
-    /// <paramref name="key"/>, or with a wrong signature when <paramref name="badSignature"/>.
+    /// Enrolls a device as the desktop client's setup does, through AutomaticEnrollmentClient,
+    /// signed with <paramref name="key"/> unless <paramref name="sign"/> signs; a rejection throws
+    /// EnrollmentException.
     /// </summary>
     public async Task<AutomaticEnrollmentResult> EnrollAsync(ECDsa key, Guid deviceId, string name,
-        string joinCode = "", bool badSignature = false)
+        string joinCode = "", Func<byte[], byte[]>? sign = null)
     {
-        using var client = CreateHttpClient();
-        var challenge = (await (await client.PostAsync("enrollment/challenge", null)).Content
-            .ReadFromJsonAsync<EnrollmentChallenge>())!;
-        var signed = DeviceProof.Challenge(challenge.ServerId, deviceId, challenge.Nonce, challenge.Fingerprint);
-        if (badSignature) signed[^1] ^= 1;
-        var response = await client.PostAsJsonAsync("enrollment/complete", new AutomaticEnrollmentRequest
-        {
-            ChallengeId = challenge.ChallengeId, DeviceId = deviceId, ClientKind = ClientKind.Desktop,
-            PublicKey = key.ExportSubjectPublicKeyInfo(), Signature = key.SignData(signed, HashAlgorithmName.SHA256),
-            DisplayName = name, JoinCode = joinCode
-        });
-        return (await response.Content.ReadFromJsonAsync<AutomaticEnrollmentResult>())!;
+        using var client = new AutomaticEnrollmentClient("127.0.0.1", Port, Pins, Fingerprint);
+        var challenge = await client.GetChallengeAsync();
+        return await client.EnrollAsync(challenge, deviceId, key.ExportSubjectPublicKeyInfo(),
+            sign ?? (data => key.SignData(data, HashAlgorithmName.SHA256)), name, ClientKind.Desktop, joinCode);
     }
 
     public async Task DisposeAsync()
