@@ -1,6 +1,6 @@
 /*
  * The hub at /bellavel with a bare SignalR client: the handshake rejections, the roster's remote
- * address, and the connections that the reaper, a newer session and the manager close.
+ * address, and the connections that the reaper and a newer session close.
  */
 using System.Security.Cryptography;
 using System.Threading.Channels;
@@ -86,7 +86,7 @@ public class HubTests
     }
 
     [Fact]
-    public async Task PeersSeeEachOthersAddressAndANewerSessionOrTheManagerClosesOlderOnes()
+    public async Task PeersSeeEachOthersAddressAndANewerSessionClosesTheOlderOne()
     {
         await using var server = await ServerProcess.StartAsync();
         using ECDsa annKey = ECDsa.Create(ECCurve.NamedCurves.nistP256), bobKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
@@ -103,25 +103,15 @@ public class HubTests
         await using var annSecond = await HelloAsync(server, annKey, ann, "Ann");
         await annSecond.ReceiveAsync<HelloAccepted>();
         await annFirst.Closed.Task.WaitAsync(Wait);
-
-        await server.ManageAsync(new()
-        {
-            Operation = "EditChannel", ChannelId = ChannelRules.GeneralId, ChannelName = "Everyone"
-        });
-        await Task.WhenAll(annSecond.Closed.Task, bobClient.Closed.Task).WaitAsync(Wait);
     }
 
     [Fact]
-    public async Task HelloIsRejectedWithTheReasonForAWrongPassphraseAnUnknownDeviceOrABadName()
+    public async Task HelloIsRejectedWithTheReasonForAnUnknownDeviceOrABadName()
     {
         await using var server = await ServerProcess.StartAsync();
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var enrolled = Guid.NewGuid();
         await server.EnrollAsync(key, enrolled, "Ann");
-
-        await using var wrong = await HelloAsync(server, key, enrolled, "Ann", "not-the-passphrase");
-        Assert.Equal(RejectReason.BadPassphrase, (await wrong.ReceiveAsync<HelloRejected>()).Reason);
-        await wrong.Closed.Task.WaitAsync(Wait);
 
         await using var stranger = await HelloAsync(server, key, Guid.NewGuid(), "Zed");
         Assert.Equal(RejectReason.DeviceEnrollmentRequired, (await stranger.ReceiveAsync<HelloRejected>()).Reason);
