@@ -1,14 +1,13 @@
 /*
- * The hub at /bellavel with a bare SignalR client: the handshake rejections, the roster's remote
- * address, and the connections that the reaper and a newer session close.
+ * The hub at /bellavel: a bare SignalR connection that never signs in, and devices signed in
+ * through the transport's ServerConnection: the handshake rejections, the roster's remote address
+ * and the older session that a newer one closes.
  */
 using System.Security.Cryptography;
-using System.Threading.Channels;
-using BellaVel.Core.Management;
 using BellaVel.Core.Messages;
 using BellaVel.Core.Protocol;
-using BellaVel.Core.Security;
 using BellaVel.Tests.Support;
+using BellaVel.Transport.Server;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -18,70 +17,30 @@ public class HubTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
 
-    /// <summary>One hub connection that queues what the server sends and notes when it closes.</summary>
-    private sealed class Client : IAsyncDisposable
+    /// <summary>A connection as the desktop client makes it, signed with the device's key; ConnectAsync signs in.</summary>
+    private static ServerConnection Connection(ServerProcess server, ECDsa key, Guid deviceId, string name) => new(new TransportOptions
     {
-        private readonly Channel<SignalEnvelope> _received = Channel.CreateUnbounded<SignalEnvelope>();
-        private readonly HubConnection _connection;
-
-        public Client(ServerProcess server)
-        {
-            _connection = new HubConnectionBuilder()
-                .WithUrl(new Uri(server.BaseAddress, HubMethods.Path), o =>
-                {
-                    o.HttpMessageHandlerFactory = _ => server.CreateHandler();
-                    o.WebSocketConfiguration = ws => ws.RemoteCertificateValidationCallback = (_, c, _, _) => server.IsServerCertificate(c);
-                })
-                .AddMessagePackProtocol(o => o.SerializerOptions = BellaVelSerializer.Options)
-                .Build();
-            _connection.On<SignalEnvelope>(HubMethods.Receive, e => _received.Writer.TryWrite(e));
-            _connection.Closed += _ => { Closed.TrySetResult(); return Task.CompletedTask; };
-        }
-
-        public TaskCompletionSource Closed { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        public Task StartAsync() => _connection.StartAsync();
-
-        public Task SendAsync<T>(T payload) where T : IPayload =>
-            _connection.SendAsync(HubMethods.Send, SignalEnvelope.Create(Guid.Empty, payload, []));
-
-        public async Task<T> ReceiveAsync<T>() where T : IPayload
-        {
-            var envelope = await _received.Reader.ReadAsync().AsTask().WaitAsync(Wait);
-            Assert.Equal(T.Kind, envelope.Kind);
-            return envelope.Unpack<T>();
-        }
-
-        public ValueTask DisposeAsync() => _connection.DisposeAsync();
-    }
-
-    /// <summary>Connects, says hello and answers the challenge; the caller reads the verdict.</summary>
-    private static async Task<Client> HelloAsync(ServerProcess server, ECDsa key, Guid deviceId, string name,
-        string passphrase = ServerProcess.Passphrase)
-    {
-        var client = new Client(server);
-        await client.StartAsync();
-        await client.SendAsync(new HelloRequest
-        {
-            ClientId = deviceId, DisplayName = name, ClientKind = ClientKind.Desktop, DevicePublicKey = key.ExportSubjectPublicKeyInfo()
-        });
-        var challenge = await client.ReceiveAsync<HelloChallenge>();
-        await client.SendAsync(new HelloResponse
-        {
-            Proof = SharedSecret.ComputeProof(SharedSecret.DeriveKey(passphrase), challenge.Nonce, challenge.ServerCertFingerprint),
-            DeviceSignature = key.SignData(DeviceProof.Challenge(challenge.ServerId, deviceId, challenge.Nonce,
-                challenge.ServerCertFingerprint), HashAlgorithmName.SHA256)
-        });
-        return client;
-    }
+        Host = "127.0.0.1", Port = server.Port, Passphrase = ServerProcess.Passphrase, ClientId = deviceId, DisplayName = name,
+        ClientKind = ClientKind.Desktop, DevicePublicKey = key.ExportSubjectPublicKeyInfo(),
+        SignDeviceChallenge = data => key.SignData(data, HashAlgorithmName.SHA256), ExpectedCertificateFingerprint = server.Fingerprint
+    }, server.Pins);
 
     [Fact]
     public async Task ConnectionThatNeverSignsInIsClosedByTheReaper()
     {
         await using var server = await ServerProcess.StartAsync("--BellaVel:HandshakeTimeoutSeconds=1");
-        await using var client = new Client(server);
-        await client.StartAsync();
-        await client.Closed.Task.WaitAsync(Wait);
+        await using var connection = new HubConnectionBuilder()
+            .WithUrl(new Uri(server.BaseAddress, HubMethods.Path), o =>
+            {
+                o.HttpMessageHandlerFactory = _ => server.CreateHandler();
+                o.WebSocketConfiguration = ws => ws.RemoteCertificateValidationCallback = (_, c, _, _) => server.IsServerCertificate(c);
+            })
+            .AddMessagePackProtocol(o => o.SerializerOptions = BellaVelSerializer.Options)
+            .Build();
+        var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        connection.Closed += _ => { closed.TrySetResult(); return Task.CompletedTask; };
+        await connection.StartAsync();
+        await closed.Task.WaitAsync(Wait);
         Assert.Contains("did not complete the handshake", server.Output);
     }
 
@@ -94,15 +53,19 @@ public class HubTests
         await server.EnrollAsync(annKey, ann, "Ann");
         await server.EnrollAsync(bobKey, bob, "Bob");
 
-        await using var annFirst = await HelloAsync(server, annKey, ann, "Ann");
-        await annFirst.ReceiveAsync<HelloAccepted>();
-        await using var bobClient = await HelloAsync(server, bobKey, bob, "Bob");
-        var entry = Assert.Single((await bobClient.ReceiveAsync<HelloAccepted>()).Roster);
+        await using var annFirst = Connection(server, annKey, ann, "Ann");
+        await annFirst.ConnectAsync();
+        // The connection notes a close that it did not ask for as the start of its own reconnect.
+        var annFirstClosed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        annFirst.Reconnecting += (_, _) => annFirstClosed.TrySetResult();
+        await using var bobConnection = Connection(server, bobKey, bob, "Bob");
+        await bobConnection.ConnectAsync();
+        var entry = Assert.Single(bobConnection.InitialRoster);
         Assert.Equal((ann, "127.0.0.1"), (entry.ClientId, entry.RemoteAddress));
 
-        await using var annSecond = await HelloAsync(server, annKey, ann, "Ann");
-        await annSecond.ReceiveAsync<HelloAccepted>();
-        await annFirst.Closed.Task.WaitAsync(Wait);
+        await using var annSecond = Connection(server, annKey, ann, "Ann");
+        await annSecond.ConnectAsync();
+        await annFirstClosed.Task.WaitAsync(Wait);
     }
 
     [Fact]
@@ -113,15 +76,10 @@ public class HubTests
         var enrolled = Guid.NewGuid();
         await server.EnrollAsync(key, enrolled, "Ann");
 
-        await using var stranger = await HelloAsync(server, key, Guid.NewGuid(), "Zed");
-        Assert.Equal(RejectReason.DeviceEnrollmentRequired, (await stranger.ReceiveAsync<HelloRejected>()).Reason);
+        await using var stranger = Connection(server, key, Guid.NewGuid(), "Zed");
+        Assert.Equal(RejectReason.DeviceEnrollmentRequired, (await Assert.ThrowsAsync<HandshakeRejectedException>(() => stranger.ConnectAsync())).Reason);
 
-        await using var longName = new Client(server);
-        await longName.StartAsync();
-        await longName.SendAsync(new HelloRequest
-        {
-            ClientId = enrolled, DisplayName = new string('a', 49), ClientKind = ClientKind.Desktop, DevicePublicKey = key.ExportSubjectPublicKeyInfo()
-        });
-        Assert.Equal(RejectReason.UnknownIdentity, (await longName.ReceiveAsync<HelloRejected>()).Reason);
+        await using var longName = Connection(server, key, enrolled, new string('a', 49));
+        Assert.Equal(RejectReason.UnknownIdentity, (await Assert.ThrowsAsync<HandshakeRejectedException>(() => longName.ConnectAsync())).Reason);
     }
 }
