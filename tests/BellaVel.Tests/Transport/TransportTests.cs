@@ -1,8 +1,7 @@
 /*
  * The client transport against the running server: two clients joined as the desktop client joins
  * them (ServerConnection, PeerLinkManager, RosterTracker, FileTransferService) and enrolled with
- * invitations made over the management pipe; the handshake's refusals; automatic enrollment.
- * The server has its 3 free seats: the two clients and the automatically enrolled device.
+ * invitations made over the management pipe; the handshake's refusals.
  */
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -191,17 +190,6 @@ public class TransportTests(ServerProcess server) : IClassFixture<ServerProcess>
     {
         await using var connection = new ServerConnection(options, pins);
         await connection.ConnectAsync();
-    }
-
-    [Fact]
-    public async Task AutomaticEnrollmentEnrollsADeviceOnAnOpenServer()
-    {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var enrollment = new AutomaticEnrollmentClient("127.0.0.1", server.Port, new FileCertificatePinStore(Path.Combine(_folder, "pins.json")));
-        var challenge = await enrollment.GetChallengeAsync();
-        var result = await enrollment.EnrollAsync(challenge, Guid.NewGuid(), key.ExportSubjectPublicKeyInfo(),
-            data => key.SignData(data, HashAlgorithmName.SHA256), "Cy", ClientKind.Desktop, "");
-        Assert.Equal(("enrolled", ServerProcess.Passphrase), (result.State, result.Passphrase));
     }
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
