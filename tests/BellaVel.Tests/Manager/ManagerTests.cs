@@ -1,7 +1,8 @@
 /*
- * Server Manager's plain classes against the built server running as a process: the management
- * client, the health check and the seat purchase client, each reached as the manager's window
- * reaches it, from a server configuration loaded by ServerConfigurationStore.
+ * Server Manager's plain classes against the built server running as a process: the invitation
+ * text, the management client's own refusals, the health check and the seat purchase client, each
+ * reached as the manager's window reaches it, from a server configuration loaded by
+ * ServerConfigurationStore.
  */
 using System.Net;
 using System.Net.Http.Json;
@@ -36,31 +37,21 @@ public class ManagerTests(ServerProcess server) : IClassFixture<ServerProcess>
             fingerprint ?? ServerDiagnostics.ReadFingerprint(configuration), request);
 
     [Fact]
-    public async Task ManagementClientGetsStatusCreatesAChannelAndAnInvitationThatAClientAccepts()
+    public async Task AnInvitationsEnrollmentTextIsOneThatAClientAccepts()
     {
         var configuration = Configuration();
-        Assert.Equal(server.ServerId, (await Send(configuration, new())).Status!.ServerId);
-
-        var channels = (await Send(configuration, new() { Operation = "CreateChannel", ChannelName = "Sales" })).Status!.Channels;
-        var sales = channels.Single(c => c.Name == "Sales").Id;
-        var response = await Send(configuration, new() { Operation = "CreateInvitation", ChannelIds = [sales] });
-        Assert.Contains(response.Status!.Invitations, i => i.InvitationId == response.Invitation!.InvitationId);
-
+        var response = await Send(configuration, new() { Operation = "CreateInvitation", ChannelIds = [ChannelRules.GeneralId] });
         var text = EnrollmentText.Create(configuration, response.Invitation!, ServerDiagnostics.ReadFingerprint(configuration));
         var invitation = ClientInvitation.Parse(text);
         Assert.Equal((server.ServerId, server.Port), (invitation.ServerId, invitation.Port));
     }
 
     [Fact]
-    public async Task ManagementClientRefusesAnotherCertificateAMissingIdentityAndThrowsTheServersError()
+    public async Task ManagementClientRefusesAnotherCertificateAndAMissingIdentity()
     {
         var configuration = Configuration();
         var other = await Assert.ThrowsAsync<InvalidOperationException>(() => Send(configuration, new(), new string('A', 64)));
         Assert.Contains("expected certificate", other.Message);
-
-        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            Send(configuration, new() { Operation = "DeleteChannel", ChannelId = ChannelRules.GeneralId }));
-        Assert.Contains("cannot be deleted", refused.Message);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => LocalManagementClient.SendAsync(
             configuration.ExecutablePath, Path.GetDirectoryName(configuration.ExecutablePath)!, server.Fingerprint, new()));

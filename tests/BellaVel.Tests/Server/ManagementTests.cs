@@ -1,5 +1,6 @@
 /*
- * Server Manager's side of the server: requests over the local management pipe.
+ * Server Manager's side of the server: requests over the local management pipe, sent by Server
+ * Manager's LocalManagementClient, and raw frames where a test needs a malformed one.
  */
 using System.Buffers.Binary;
 using System.IO.Pipes;
