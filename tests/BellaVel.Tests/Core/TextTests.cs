@@ -12,9 +12,17 @@ public class TextTests
     [Fact]
     public void FKeepsNumberFormatAndLPassesUnknownTextThrough()
     {
+        var culture = CultureInfo.CurrentCulture;
         CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
-        Assert.Equal("1,234.6 MB", UiText.F($"{1234.56:N1} MB"));
-        Assert.Equal("Peer left: Ana", UiText.L("Peer left: Ana"));
+        try
+        {
+            Assert.Equal("1,234.6 MB", UiText.F($"{1234.56:N1} MB"));
+            Assert.Equal("Peer left: Ana", UiText.L("Peer left: Ana"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
