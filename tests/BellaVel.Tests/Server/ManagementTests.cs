@@ -1,5 +1,6 @@
 /*
- * Server Manager's side of the server: requests over the local management pipe.
+ * Server Manager's side of the server: requests over the local management pipe, sent by Server
+ * Manager's LocalManagementClient, and raw frames where a test needs a malformed one.
  */
 using System.Buffers.Binary;
 using System.IO.Pipes;
@@ -13,7 +14,10 @@ namespace BellaVel.Tests.Server;
 
 public class ManagementTests(ServerProcess server) : IClassFixture<ServerProcess>
 {
-    private Task<ManagementResponse> Send(ManagementRequest request) => ManagementPipeClient.SendAsync(server.ServerId, request);
+    private Task<ManagementResponse> Send(ManagementRequest request) => server.ManageAsync(request);
+
+    /// <summary>A refused request: the management client throws with the server's message.</summary>
+    private Task<InvalidOperationException> Refused(ManagementRequest request) => Assert.ThrowsAsync<InvalidOperationException>(() => Send(request));
 
     [Fact]
     public async Task PipeClientGetsStatusCreatesChannelAndInvitationSetsPolicyAndAnUnsignedLicenseIsRefused()
@@ -33,27 +37,40 @@ public class ManagementTests(ServerProcess server) : IClassFixture<ServerProcess
         var claims = JsonSerializer.SerializeToUtf8Bytes(new { product = "BellaVel", schemaVersion = 1, serverId = server.ServerId,
             seats = 100, revision = 1, testMode = false, kind = "purchased", licensee = "Nobody", issuedUtc = DateTimeOffset.UtcNow });
         var unsigned = JsonSerializer.Serialize(new { payload = Convert.ToBase64String(claims), signature = "" });
-        var refused = await Send(new() { Operation = "ImportCapacityLicense", CapacityLicenseJson = unsigned });
-        Assert.False(refused.Success);
-        Assert.Contains("signature does not verify", refused.Error);
+        var refused = await Refused(new() { Operation = "ImportCapacityLicense", CapacityLicenseJson = unsigned });
+        Assert.Contains("signature does not verify", refused.Message);
         Assert.Equal(3, (await Send(new())).Status!.Capacity);
     }
 
     [Fact]
     public async Task UnknownOperationsProtectedChannelsAndMalformedFramesAreRefused()
     {
-        Assert.Equal("Unsupported management operation.", (await Send(new() { Operation = "Shutdown" })).Error);
-        Assert.Contains("cannot be deleted", (await Send(new() { Operation = "DeleteChannel", ChannelId = ChannelRules.GeneralId })).Error);
+        Assert.Equal("Unsupported management operation.", (await Refused(new() { Operation = "Shutdown" })).Message);
+        Assert.Contains("cannot be deleted", (await Refused(new() { Operation = "DeleteChannel", ChannelId = ChannelRules.GeneralId })).Message);
 
-        await using (var pipe = new NamedPipeClientStream(".", ManagementProtocol.PipeName(server.ServerId), PipeDirection.InOut, PipeOptions.CurrentUserOnly))
-        {
-            await pipe.ConnectAsync(30_000);
-            var header = new byte[4];
-            BinaryPrimitives.WriteInt32LittleEndian(header, ManagementProtocol.MaximumFrameBytes + 1);
-            await pipe.WriteAsync(header);
-            // The server closes the pipe: an end of stream, or a reset where the socket is torn down first.
-            try { Assert.Equal(0, await pipe.ReadAsync(new byte[1])); } catch (IOException) { }
-        }
+        var header = new byte[4];
+        BinaryPrimitives.WriteInt32LittleEndian(header, ManagementProtocol.MaximumFrameBytes + 1);
+        await SendRawAsync(header);
         Assert.True((await Send(new())).Success);
+    }
+
+    [Fact]
+    public async Task ARequestThatFailsInTheHandlerLosesOnlyItsOwnConnection()
+    {
+        var body = """{"Operation":"SetEnrollmentPolicy","EnrollmentMode":1,"JoinCode":null}"""u8.ToArray();
+        var header = new byte[4];
+        BinaryPrimitives.WriteInt32LittleEndian(header, body.Length);
+        await SendRawAsync([.. header, .. body]);
+        Assert.True((await Send(new())).Success);
+    }
+
+    /// <summary>Writes bytes on the pipe as they are and waits until the server closes it.</summary>
+    private async Task SendRawAsync(byte[] frame)
+    {
+        await using var pipe = new NamedPipeClientStream(".", ManagementProtocol.PipeName(server.ServerId), PipeDirection.InOut, PipeOptions.CurrentUserOnly);
+        await pipe.ConnectAsync(30_000);
+        await pipe.WriteAsync(frame);
+        // The server closes the pipe: an end of stream, or a reset where the socket is torn down first.
+        try { Assert.Equal(0, await pipe.ReadAsync(new byte[1])); } catch (IOException) { }
     }
 }
