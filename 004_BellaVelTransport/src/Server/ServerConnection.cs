@@ -84,7 +84,13 @@ public sealed class ServerConnection : IAsyncDisposable
         _hub.Closed += async error =>
         {
             _accepted = false;
-            _reply?.TrySetException(new ServerUnavailableException(error));
+            if (_reply is { Task.IsCompleted: false } reply)
+            {
+                // The hub raises Closed before it has handed on the messages still queued, so a
+                // rejection the server sent just before closing is given a moment to arrive first.
+                await Task.WhenAny(reply.Task, Task.Delay(TimeSpan.FromSeconds(1)));
+                reply.TrySetException(new ServerUnavailableException(error));
+            }
             if (_signedIn && !_ending.IsCancellationRequested) await RestartAsync();
             else Closed?.Invoke(this, new TransportClosedEventArgs(error?.Message ?? "The connection was closed.", error));
         };
