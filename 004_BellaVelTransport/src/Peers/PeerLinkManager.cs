@@ -219,8 +219,8 @@ public sealed class PeerLinkManager : IAsyncDisposable
     private async Task ResyncAsync()
     {
         _roster.Reset(_server.InitialRoster);
-        // For example, with links {A, B} and a fresh roster {B, C}, A is closed, B is kept as it
-        // is, and C is opened.
+        // For example, with links {A, B} and a fresh roster {B, C}, A is closed, B is kept, and C
+        // is opened.
         var present = _server.InitialRoster.Select(e => e.ClientId).ToHashSet();
 
         // Reconcile rather than merely add: a peer that departed while this device was offline must
@@ -234,8 +234,13 @@ public sealed class PeerLinkManager : IAsyncDisposable
 
         foreach (var entry in _server.InitialRoster)
         {
-            // Peers that already have a link get it back unchanged from OpenLinkAsync.
-            await OpenLinkAsync(entry.ClientId).ConfigureAwait(false);
+            // Peers that already have a link get it back from OpenLinkAsync, and try the upgrade
+            // again as a new link does: a session dropped while this device was away is renegotiated.
+            var link = await OpenLinkAsync(entry.ClientId).ConfigureAwait(false);
+            if (_options.EnableDirectLinks)
+            {
+                _ = UpgradeQuietlyAsync(link);
+            }
         }
     }
 

@@ -142,32 +142,41 @@ public class TransportTests(ServerProcess server) : IClassFixture<ServerProcess>
     }
 
     [Fact]
-    public async Task AfterALostConnectionOrOneTheManagerEndedTheClientSignsInAgain()
+    public async Task AfterALostConnectionOrOneTheManagerEndedTheClientsSignInAgainAndTheirDirectLinkComesBack()
     {
         await using var own = await ServerProcess.StartAsync();
-        using Device cy = new(Guid.NewGuid(), "Cy", await InviteAsync(own));
-        var client = await Client.ConnectAsync(cy.Options(own, direct: false), new FileCertificatePinStore(Path.Combine(_folder, "pins.json")), _folder);
-        var reconnects = 0;
-        client.Server.Reconnected += (_, _) => Interlocked.Increment(ref reconnects);
+        using Device cy = new(Guid.NewGuid(), "Cy", await InviteAsync(own)), di = new(Guid.NewGuid(), "Di", await InviteAsync(own));
+        var pins = new FileCertificatePinStore(Path.Combine(_folder, "pins.json"));
+        Client[] clients = [await Client.ConnectAsync(cy.Options(own, direct: true), pins, Path.Combine(_folder, "cy")),
+            await Client.ConnectAsync(di.Options(own, direct: true), pins, Path.Combine(_folder, "di"))];
+        int[] reconnects = [0, 0];
+        clients[0].Server.Reconnected += (_, _) => Interlocked.Increment(ref reconnects[0]);
+        clients[1].Server.Reconnected += (_, _) => Interlocked.Increment(ref reconnects[1]);
+        // Whichever signs in first closes its link to the other, who is not back yet; the end with
+        // the smaller id then offers the direct link again.
+        bool Direct() => clients[0].Links.StateOf(di.Id) == LinkState.Direct && clients[1].Links.StateOf(cy.Id) == LinkState.Direct;
+        await Until(Direct);
         own.Process.Kill();
         await own.Process.WaitForExitAsync();
         using var restarted = ServerProcess.Launch(own.DataDirectory, own.Port, new());
         try
         {
-            await Until(() => reconnects == 1, 45);
+            await Until(() => reconnects is [1, 1], 45);
+            await Until(Direct);
             // Changing a device's channels ends every session, so that each signs in again with its new grants.
             await own.ManageAsync(new ManagementRequest
             {
                 Operation = "SetDeviceChannels", DeviceId = cy.Id, ChannelIds = [ChannelRules.GeneralId]
             });
-            await Until(() => reconnects == 2);
-            Assert.True(client.Server.IsConnected);
+            await Until(() => reconnects is [2, 2]);
+            await Until(Direct);
+            Assert.True(clients[0].Server.IsConnected);
         }
         finally
         {
             restarted.Kill();
             await restarted.WaitForExitAsync();
-            await client.DisposeAsync();
+            foreach (var client in clients) await client.DisposeAsync();
         }
     }
 
