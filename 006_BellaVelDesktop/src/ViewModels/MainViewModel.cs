@@ -105,7 +105,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     // Small fields read on every paint, built once and frozen. Built per call
     // instead, each read would allocate a brush of its own.
-    private static readonly System.Windows.Media.Brush TranscriptNormal      = FrozenBrush(0x1E, 0x21, 0x27);
+    private static readonly System.Windows.Media.Brush TranscriptNormal      = FrozenBrush(0xFF, 0xFF, 0xFF);
     /// <summary>
     /// Shown when MyStatus is anything but Available.
     /// </summary>
