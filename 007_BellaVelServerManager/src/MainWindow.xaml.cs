@@ -1132,7 +1132,9 @@ public partial class MainWindow : Window
     {
         // The email content includes the saved passphrase, unlike the clipboard copy of the
         // invitation.
-        if (!_state.CanCreateInvitationEmail || _state.Configuration is not { } configuration) return;
+        // CanCreateInvitationEmail reads the clock, so an invitation that expired since the last
+        // Notify fails here; Notify then disables the button and shows why.
+        if (!_state.CanCreateInvitationEmail || _state.Configuration is not { } configuration) { _state.Notify(); return; }
         await RunAsync(() =>
         {
             var invitation = _state.IssuedInvitation!;
@@ -1267,7 +1269,9 @@ public partial class MainWindow : Window
     private void CopyInvitation_Click(object sender, RoutedEventArgs e)
     {
         // Copies only the invitation text; the shared passphrase is not part of it.
-        if (!_state.CanCopyInvitation) return;
+        // An invitation that expired since the last Notify fails the check; Notify disables the
+        // button and shows why.
+        if (!_state.CanCopyInvitation) { _state.Notify(); return; }
         Clipboard.SetText(_state.InvitationText);
         _state.StatusMessage = UiText.L("One-use enrollment invitation copied. It contains no shared passphrase; share it with the intended device only.");
         _state.Notify();
