@@ -1,8 +1,9 @@
 /*
  * Holds the route to a single peer. The server path is always available, and an optional
  * IceSession takes over once its chat channel opens. State moves from Relayed to Direct when the
- * session raises Opened. It moves back to Relayed when the session fails, a direct send throws, or
- * the peer signals IceFailed, and it becomes Disconnected on dispose. _gate guards _ice and _state
+ * session raises Opened. It moves back to Relayed when the session fails, a direct send throws, the
+ * peer signals IceFailed or offers a new session, or this end signs in again, and it becomes
+ * Disconnected on dispose. _gate guards _ice and _state
  * together and is released before any await or event. Only the end with the smaller id starts
  * negotiation in TryUpgradeAsync. The other end creates its session when the offer arrives through
  * HandleSignalAsync, and every signalling step travels over the server.
@@ -186,6 +187,13 @@ public sealed class PeerLink : IAsyncDisposable
 
     private async Task AcceptOfferAsync(IceOffer offer)
     {
+        // Signalling steps are matched on their session id: an offer for another session means the
+        // opening end started over, so the session it left is dropped before the new one is answered.
+        if (Session() is { } current && current.SessionId != offer.SessionId)
+        {
+            Demote("the peer started a new session");
+        }
+
         IceSession ice;
         using (_gate.EnterScope())
         {
@@ -229,7 +237,7 @@ public sealed class PeerLink : IAsyncDisposable
         // stream whichever path carried them.
         session.EnvelopeReceived += (_, envelope) => EnvelopeReceived?.Invoke(this, envelope);
         session.Opened += (_, _) => Promote();
-        session.Failed += (_, reason) => Demote(reason);
+        session.Failed += (_, reason) => Demote(reason, session);
     }
 
     private void Promote()
@@ -249,14 +257,15 @@ public sealed class PeerLink : IAsyncDisposable
         StateChanged?.Invoke(this, LinkState.Direct);
     }
 
-    private void Demote(string reason)
+    internal void Demote(string reason, IceSession? failed = null)
     {
         IceSession? stale;
         using (_gate.EnterScope())
         {
             // Already relayed with no session, or disposed, means there is nothing to drop, and no
-            // StateChanged is raised.
-            if (_state is LinkState.Relayed && _ice is null || _state is LinkState.Disconnected)
+            // StateChanged is raised. A failure that arrives after its session was dropped must not
+            // drop the one that followed it.
+            if (_state is LinkState.Relayed && _ice is null || _state is LinkState.Disconnected || failed is not null && failed != _ice)
             {
                 return;
             }

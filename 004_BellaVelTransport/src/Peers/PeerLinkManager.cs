@@ -232,15 +232,23 @@ public sealed class PeerLinkManager : IAsyncDisposable
             await CloseLinkAsync(peerId).ConfigureAwait(false);
         }
 
+        // A kept link's direct session may have been closed at the other end while this device was
+        // away (on PeerLeft, or by the peer's own resync) before its failure arrives here. With
+        // direct links on, the opening end drops it and negotiates again, as for a new link; the
+        // answering end waits for that offer.
+        foreach (var link in _links.Values.Where(link => link.IsInitiator && _options.EnableDirectLinks))
+        {
+            if (link.State is LinkState.Direct)
+            {
+                link.Demote("signed in again");
+            }
+            _ = UpgradeQuietlyAsync(link);
+        }
+
         foreach (var entry in _server.InitialRoster)
         {
-            // Peers that already have a link get it back from OpenLinkAsync, and try the upgrade
-            // again as a new link does: a session dropped while this device was away is renegotiated.
-            var link = await OpenLinkAsync(entry.ClientId).ConfigureAwait(false);
-            if (_options.EnableDirectLinks)
-            {
-                _ = UpgradeQuietlyAsync(link);
-            }
+            // Peers that already have a link get it back from OpenLinkAsync.
+            await OpenLinkAsync(entry.ClientId).ConfigureAwait(false);
         }
     }
 
