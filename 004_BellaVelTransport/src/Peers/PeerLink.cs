@@ -136,6 +136,7 @@ public sealed class PeerLink : IAsyncDisposable
             return; // the peer holds the lower id and will open the session toward us
         }
 
+        IceSession ice;
         using (_gate.EnterScope())
         {
             // Any existing session, whether offered or answered, blocks a second negotiation until
@@ -146,16 +147,26 @@ public sealed class PeerLink : IAsyncDisposable
             }
 
             // A fresh session id is drawn for every attempt and stamped on the offer and on each
-            // candidate this end gathers.
-            _ice = IceSession.CreateOfferer(Guid.NewGuid(), PeerId, _iceServers, _server.Protector);
+            // candidate this end gathers. The session is kept in a local, since the field may be
+            // cleared or replaced once the lock is released.
+            _ice = ice = IceSession.CreateOfferer(Guid.NewGuid(), PeerId, _iceServers, _server.Protector);
         }
 
         // Wired before CreateOfferAsync, because setting the local description there begins
         // gathering candidates that must be forwarded.
-        Wire(_ice);
-        var offer = await _ice.CreateOfferAsync().ConfigureAwait(false);
-        // The offer travels over the server, addressed to this peer alone.
-        await _server.SendAsync(offer, [PeerId]).ConfigureAwait(false);
+        Wire(ice);
+        try
+        {
+            var offer = await ice.CreateOfferAsync().ConfigureAwait(false);
+            // The offer travels over the server, addressed to this peer alone.
+            await _server.SendAsync(offer, [PeerId]).ConfigureAwait(false);
+        }
+        catch (Exception)
+        {
+            // A session whose offer never went out is dropped, so a later call can try again.
+            Demote("the offer could not be sent", ice);
+            throw;
+        }
     }
 
     /// <summary>Feeds in a decrypted signalling step received from the server connection.</summary>
@@ -195,10 +206,12 @@ public sealed class PeerLink : IAsyncDisposable
         }
 
         IceSession ice;
+        bool created;
         using (_gate.EnterScope())
         {
             // An offer while a session already exists is answered on that session rather than
             // starting a second negotiation.
+            created = _ice is null;
             _ice ??= IceSession.CreateAnswerer(offer.SessionId, PeerId, _iceServers, _server.Protector);
             // The answerer's session takes the offer's session id, so both ends stamp their
             // candidates with the same id.
@@ -206,8 +219,11 @@ public sealed class PeerLink : IAsyncDisposable
         }
 
         // Wired before the offer is accepted, since gathering begins when the answer is set as the
-        // local description.
-        Wire(ice);
+        // local description; a session that already existed is wired already.
+        if (created)
+        {
+            Wire(ice);
+        }
         var answer = await ice.AcceptOfferAsync(offer).ConfigureAwait(false);
         await _server.SendAsync(answer, [PeerId]).ConfigureAwait(false);
     }

@@ -1,9 +1,9 @@
 /*
  * Keeps a locked map of other clients keyed by id and updates it from roster signals. Full
  * snapshots replace the map, join and presence signals add or overwrite entries, and leave signals
- * remove them. SelfId must be set before entries arrive, because entries for this client are
- * filtered out only as they are applied. Each change raises Changed after the lock has been
- * released.
+ * remove them; a presence signal for a client not yet held is reported as Added. SelfId must be
+ * set before entries arrive, because entries for this client are filtered out only as they are
+ * applied. Each change raises Changed after the lock has been released.
  */
 using BellaVel.Core.Messages;
 using BellaVel.Core.Protocol;
@@ -125,12 +125,16 @@ public sealed class RosterTracker
         if (update.ClientId == SelfId)
             return;
         RosterEntry changed;
+        bool added = false;
         using (_gate.EnterScope())
         {
             // A presence update for a client not yet seen creates an entry that holds only the
-            // fields the update carries.
+            // fields the update carries, and is reported as Added.
             if (!_entries.TryGetValue(update.ClientId, out RosterEntry? existing))
+            {
                 existing = new RosterEntry { ClientId = update.ClientId };
+                added = true;
+            }
             // A null name or color keeps the stored value, while status and its timestamp always
             // come from the update; the other fields are copied from the existing entry.
             changed = new RosterEntry
@@ -147,6 +151,6 @@ public sealed class RosterTracker
             };
             _entries[update.ClientId] = changed;
         }
-        Changed?.Invoke(this, new RosterChangedEventArgs(RosterChange.Updated, changed));
+        Changed?.Invoke(this, new RosterChangedEventArgs(added ? RosterChange.Added : RosterChange.Updated, changed));
     }
 }

@@ -171,7 +171,6 @@ public sealed class FileTransferService : IAsyncDisposable
     /// </summary>
     private async Task StreamToAsync(OutgoingTransfer transfer, Guid peerId)
     {
-        var link = await _links.OpenLinkAsync(peerId);
         // Each read becomes one chunk of at most 48 KB, so TotalChunks is the number of reads that
         // returned data.
         var buffer = new byte[48 * 1024];
@@ -186,6 +185,9 @@ public sealed class FileTransferService : IAsyncDisposable
 
         try
         {
+            // Inside the try, since the caller does not await this task: a link that cannot be
+            // opened is reported as this recipient's failure.
+            var link = await _links.OpenLinkAsync(peerId);
             await using var stream = File.OpenRead(transfer.SourcePath);
             while (await stream.ReadAsync(buffer, transfer.Cancellation.Token) is var read and > 0)
             {
@@ -229,7 +231,10 @@ public sealed class FileTransferService : IAsyncDisposable
         catch (Exception error)
         {
             // Only this recipient's stream is reported as failed. The other recipients' streams
-            // carry on.
+            // carry on; like a refusal, the failure counts as delivered so the transfer can be
+            // tidied.
+            transfer.MarkDelivered(peerId);
+            TidyUp(transfer);
             Failed?.Invoke(this, new TransferFailedEventArgs(
                 peerId, transfer.TransferId, TransferDirection.Outgoing, error.Message));
         }
@@ -685,9 +690,9 @@ internal sealed class IncomingTransfer : IDisposable
     {
         try
         {
-            // An existing file with the same name is overwritten. If that fails with an I/O or
-            // access error, the file is saved under a numbered name instead.
-            System.IO.File.Move(Path, FinalPath, overwrite: true);
+            // An existing file with the same name is kept: the move fails with an I/O error, as it
+            // does for an access error, and the file is saved under a numbered name instead.
+            System.IO.File.Move(Path, FinalPath, overwrite: false);
             return FinalPath;
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)

@@ -135,10 +135,29 @@ public class TransportTests(ServerProcess server) : IClassFixture<ServerProcess>
             await annClient.Links.SendToAsync(new ChatMessage { Text = "relayed", AddressedTo = [bob.Id] }, [bob.Id]);
             await Until(() => bobClient.Chats.Contains("relayed"));
             Assert.Equal(LinkState.Relayed, bobClient.Links.StateOf(ann.Id));
+            // A second file of the same name is kept beside the first, not written over it.
+            await File.WriteAllBytesAsync(source, [1, 2, 3]);
+            await annClient.Transfers.OfferFileAsync(source, [bob.Id]);
+            await Until(() => bobClient.Files.Count == 2);
+            Assert.Equal(data, await File.ReadAllBytesAsync(bobClient.Files.First()));
+            Assert.Equal([1, 2, 3], await File.ReadAllBytesAsync(bobClient.Files.Last()));
         }
         await Until(() => annClient.Roster.Find(bob.Id) is null);
 
         await annClient.DisposeAsync();
+    }
+
+    [Fact]
+    public void APresenceUpdateForAClientNotYetInTheRosterAddsItAndALaterOneUpdatesIt()
+    {
+        var roster = new RosterTracker { SelfId = Guid.NewGuid() };
+        var changes = new List<RosterChange>();
+        roster.Changed += (_, e) => changes.Add(e.Change);
+        Guid bob = Guid.NewGuid();
+        roster.Apply(SignalEnvelope.Create(Guid.Empty, new PresenceUpdate { ClientId = bob, DisplayName = "Bob", Status = UserStatus.Away }, []));
+        roster.Apply(SignalEnvelope.Create(Guid.Empty, new PresenceUpdate { ClientId = bob, Status = UserStatus.Available }, []));
+        Assert.Equal([RosterChange.Added, RosterChange.Updated], changes);
+        Assert.Equal("Bob", roster.Find(bob)?.DisplayName);
     }
 
     [Fact]
