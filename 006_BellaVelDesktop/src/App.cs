@@ -14,6 +14,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Threading;
 using BellaVel.Core.Enrollment;
 using BellaVel.Desktop.Services;
 using BellaVel.Desktop.Settings;
@@ -201,16 +202,31 @@ public partial class App : Application
         }
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         // Repeats the cleanup for a plain window close; after quit or restart the fields are
-        // already null, so nothing is disposed twice.
-        _startupStop.Cancel();
-        if (_startupTask is not null)
-            await _startupTask;
-        if (_client is not null)
-            await _client.DisposeAsync();
-        _instance?.Dispose();
+        // already null, so nothing is disposed twice. The application ends once OnExit returns,
+        // so the dispatcher is kept running in a nested frame until the cleanup has finished.
+        var cleanup = new DispatcherFrame();
+        _ = CleanUpAsync();
+        Dispatcher.PushFrame(cleanup);
         base.OnExit(e);
+
+        async Task CleanUpAsync()
+        {
+            try
+            {
+                _startupStop.Cancel();
+                if (_startupTask is not null)
+                    await _startupTask;
+                if (_client is not null)
+                    await _client.DisposeAsync();
+                _instance?.Dispose();
+            }
+            finally
+            {
+                cleanup.Continue = false;
+            }
+        }
     }
 }

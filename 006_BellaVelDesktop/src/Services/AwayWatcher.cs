@@ -6,7 +6,7 @@ namespace BellaVel.Desktop.Services;
 
 /// <summary>
 /// Sets the user's status to Away when the session is locked, disconnected or suspended, and back to
-/// Available when they return.
+/// Available when they return: a resume counts as returning only while the session is not locked.
 /// </summary>
 public sealed class AwayWatcher : IDisposable
 {
@@ -22,6 +22,12 @@ public sealed class AwayWatcher : IDisposable
     /// <remarks>Otherwise unlocking the screen would hand the user back to everyone - they may have
     /// set Away by hand, and a tool must not volunteer an "I'm back" they did not say.</remarks>
     private bool _weSetIt;
+
+    /// <summary>
+    /// Set while the session is locked, disconnected or logged off, so waking the machine does not
+    /// hand the user back before they return to the session.
+    /// </summary>
+    private bool _sessionAway;
 
     private bool _disposed;
 
@@ -45,12 +51,14 @@ public sealed class AwayWatcher : IDisposable
             case SessionSwitchReason.ConsoleDisconnect:
             case SessionSwitchReason.RemoteDisconnect:
             case SessionSwitchReason.SessionLogoff:
+                this._sessionAway = true;
                 this.Leave();
                 break;
             case SessionSwitchReason.SessionUnlock:
             case SessionSwitchReason.ConsoleConnect:
             case SessionSwitchReason.RemoteConnect:
             case SessionSwitchReason.SessionLogon:
+                this._sessionAway = false;
                 this.Return();
                 break;
         }
@@ -61,7 +69,10 @@ public sealed class AwayWatcher : IDisposable
         switch (e.Mode)
         {
             case PowerModes.Resume:
-                this.Return();
+                if (!this._sessionAway)
+                {
+                    this.Return();
+                }
                 break;
             case PowerModes.Suspend:
                 this.Leave();

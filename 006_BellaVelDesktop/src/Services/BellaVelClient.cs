@@ -174,8 +174,12 @@ public sealed class BellaVelClient : IAsyncDisposable
         if (_server is null)
             return;
         // Errors from disposing a broken connection are swallowed so they cannot end the retry
-        // loop.
+        // loop. The links and transfers built on it go with it.
+        try { if (_transfers is not null) await _transfers.DisposeAsync(); } catch { }
+        try { if (_links is not null) await _links.DisposeAsync(); } catch { }
         try { await _server.DisposeAsync(); } catch { }
+        _transfers = null;
+        _links = null;
         _server = null;
     }
 

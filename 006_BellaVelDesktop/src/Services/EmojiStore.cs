@@ -289,8 +289,10 @@ public sealed class EmojiStore
                 CreateCategory(known);
         }
 
-        // A second import adds nothing: anything already here is skipped.
+        // A second import adds nothing: any picture already here is skipped. The catalog file is
+        // not a picture, so its stem does not stop an old picture of that name.
         var existing = Directory.EnumerateFiles(_folder)
+            .Where(ImageTools.LooksLikeImage)
             .Select(Path.GetFileNameWithoutExtension)
             .OfType<string>()
             .ToHashSet(StringComparer.OrdinalIgnoreCase);

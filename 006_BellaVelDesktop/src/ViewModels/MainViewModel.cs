@@ -710,8 +710,8 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Returns null when there are no bytes to write or when writing fails with an IOException;
-    /// other exception types are not caught here.
+    /// Returns null when there are no bytes to write or when writing fails with an IOException or
+    /// for want of access rights; other exception types are not caught here.
     /// </summary>
     private string? SaveSentBytes(OutgoingAttachment source)
     {
@@ -725,7 +725,7 @@ public sealed partial class MainViewModel : ObservableObject
             File.WriteAllBytes(path, source.SourceBytes);
             return path;
         }
-        catch (IOException)
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
             return null;
         }

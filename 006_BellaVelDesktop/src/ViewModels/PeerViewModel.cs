@@ -290,7 +290,7 @@ public sealed partial class PeerViewModel : ObservableObject
     {
         LinkState.Direct => UiText.L("Direct, peer to peer"),
         LinkState.Relayed => UiText.L("Through the server"),
-        LinkState.Connecting => "Connecting",
+        LinkState.Connecting => UiText.L("Connecting"),
         _ => UiText.L("Not connected"),
     };
 
