@@ -40,6 +40,11 @@ public sealed class HandshakeReaper : BackgroundService
         {
             foreach (var stale in _sessions.StaleHandshakes(timeout))
             {
+                // A session that completed the handshake since the list was taken is kept.
+                if (stale.IsAuthenticated)
+                {
+                    continue;
+                }
                 _logger.LogWarning(
                     "Connection {ConnectionId} did not complete the handshake within {Timeout}s; closing.",
                     stale.ConnectionId, _options.HandshakeTimeoutSeconds);
