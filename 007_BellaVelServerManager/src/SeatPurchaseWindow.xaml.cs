@@ -162,7 +162,7 @@ public partial class SeatPurchaseWindow : Window
         await client.CancelAsync(started, closing.Token); store.Clear(); pending = null; quote = null; StatusLabel.Text = UiText.L("The unpaid checkout was cancelled. Choose a quantity and review a fresh price.");
     });
     private void SaveLicense_Click(object sender, RoutedEventArgs e)
-    { if (receivedLicense.Length == 0) return; var dialog = new SaveFileDialog { Title = UiText.L("Save received license"), Filter = "BellaVel license|*.gcommlicense", FileName = "BellaVel-capacity.gcommlicense" }; if (dialog.ShowDialog(this) == true) File.WriteAllText(dialog.FileName, receivedLicense); }
+    { if (receivedLicense.Length == 0) return; var dialog = new SaveFileDialog { Title = UiText.L("Save received license"), Filter = "BellaVel license|*.gcommlicense", FileName = "BellaVel-capacity.gcommlicense" }; if (dialog.ShowDialog(this) == true) try { File.WriteAllText(dialog.FileName, receivedLicense); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { StatusLabel.Text = UiText.L("The license could not be saved. ") + ex.Message; } }
     private async void Recover_Click(object sender, RoutedEventArgs e) => await Run(async () =>
     {
         if (catalog is null) { await LoadAsync(); return; }
