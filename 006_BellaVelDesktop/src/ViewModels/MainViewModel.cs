@@ -721,7 +721,10 @@ public sealed partial class MainViewModel : ObservableObject
         {
             Directory.CreateDirectory(_settings.SentDirectory);
             string path = Path.Combine(_settings.SentDirectory, source.FileName);
-            // A file of the same name already in the sent folder is overwritten.
+            // A file of the same name already in the sent folder belongs to an earlier message and
+            // is kept; this copy takes a numbered name, "giphy (2).gif" beside "giphy.gif".
+            for (var i = 2; File.Exists(path); i++)
+                path = Path.Combine(_settings.SentDirectory, $"{Path.GetFileNameWithoutExtension(source.FileName)} ({i}){Path.GetExtension(source.FileName)}");
             File.WriteAllBytes(path, source.SourceBytes);
             return path;
         }
