@@ -15,10 +15,6 @@ using BellaVel.Core.Localization;
 using static BellaVel.Core.Localization.UiText;
 using System.Windows.Controls;
 using System.Windows.Media;
-using UpdateBrush = System.Windows.Media.Brush;
-using UpdateColor = System.Windows.Media.Color;
-using UpdateColorConverter = System.Windows.Media.ColorConverter;
-using UpdateSolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace BellaVel.Updates;
 
@@ -82,7 +78,7 @@ public partial class UpdateWindow : Window
     }
 
     private void SetBrush(string key, string hex) => Resources[key] =
-        new UpdateSolidColorBrush((UpdateColor)UpdateColorConverter.ConvertFromString(hex));
+        new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
 
     private void Begin()
     {
