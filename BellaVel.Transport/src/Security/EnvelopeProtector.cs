@@ -54,7 +54,7 @@ public sealed class EnvelopeProtector {
         // Rejects the whole set unless there are 1 to 32 grants, each with a non-empty id, a
         // 32-byte key and a revision of at least 1, and no id repeats; nothing changes when it
         // throws.
-        if (self == Guid.Empty || authorized.Length is < 1 or > 32 ||
+        if (self == Guid.Empty || authorized.Length is < 1 or > ChannelRules.MaximumChannels ||
             authorized.Any(c => c.Id == Guid.Empty || c.Key.Length != 32 || c.Revision < 1) ||
             authorized.Select(c => c.Id).Distinct().Count() != authorized.Length) {
             throw new InvalidOperationException("The server returned invalid channel credentials.");

@@ -105,7 +105,7 @@ public sealed class AutomaticEnrollmentClient : IDisposable
         EnrollmentChallenge challenge = await PostAsync<EnrollmentChallenge>("challenge", new { }, ct);
         // The challenge's fingerprint must match the certificate seen during this handshake, which
         // ties the challenge to the pinned connection.
-        if (challenge.ServerId == Guid.Empty || challenge.ChallengeId == Guid.Empty || challenge.Nonce.Length != 32 || !CertificateFingerprint.Matches(challenge.Fingerprint, observed))
+        if (challenge.ServerId == Guid.Empty || challenge.ChallengeId == Guid.Empty || challenge.Nonce.Length != Limits.AuthNonceBytes || !CertificateFingerprint.Matches(challenge.Fingerprint, observed))
             throw new EnrollmentException("The server returned an invalid enrollment challenge.");
         return challenge;
     }
@@ -116,7 +116,7 @@ public sealed class AutomaticEnrollmentClient : IDisposable
         // The length rule uses the trimmed name, so "  Al  " counts as 2 characters, and the
         // trimmed name is what gets sent.
         int displayNameLength = name.Trim().Length;
-        if (displayNameLength is < 1 or > 48 || joinCode.Length > 128)
+        if (displayNameLength is < 1 or > Limits.MaxDisplayNameLength || joinCode.Length > 128)
             throw new EnrollmentException("Enter your name (up to 48 characters) and a valid join code if required.");
         AutomaticEnrollmentResult result = await PostAsync<AutomaticEnrollmentResult>("complete", new AutomaticEnrollmentRequest
         {

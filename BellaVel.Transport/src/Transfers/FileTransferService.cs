@@ -173,7 +173,7 @@ public sealed class FileTransferService : IAsyncDisposable
     {
         // Each read becomes one chunk of at most 48 KB, so TotalChunks is the number of reads that
         // returned data.
-        var buffer = new byte[48 * 1024];
+        var buffer = new byte[Limits.FileChunkBytes];
         var sequence = 0;
         long sent = 0;
 
