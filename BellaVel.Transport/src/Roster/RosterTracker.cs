@@ -81,10 +81,9 @@ public sealed class RosterTracker
                 return true;
 
             case PayloadKind.PeerJoined:
-                PeerJoined joined = envelope.Unpack<PeerJoined>();
                 // A join for an already-known client overwrites its entry but is still reported as
                 // Added.
-                Upsert(joined.Entry, RosterChange.Added);
+                Upsert(envelope.Unpack<PeerJoined>().Entry, RosterChange.Added);
                 return true;
 
             case PayloadKind.PeerLeft:
