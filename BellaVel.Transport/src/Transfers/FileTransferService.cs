@@ -179,7 +179,7 @@ public sealed class FileTransferService : IAsyncDisposable
 
         // A large file goes down the more generously buffered lane and the chat beside it
         // on the ordinary one.
-        SendPath path = transfer.Size > _options.MaxDirectTransferBytes
+        SendPath path = transfer.Size > _options.MaxOrdinaryLaneFileBytes
             ? SendPath.BulkFile
             : SendPath.Automatic;
 
@@ -801,5 +801,5 @@ public sealed class TransferOptions
     public long MaxBufferedBytes { get; set; } = 512L * 1024;
 
     /// <summary>Files above this go down the bulk lane. 256 KB.</summary>
-    public long MaxDirectTransferBytes { get; set; } = 256L * 1024;
+    public long MaxOrdinaryLaneFileBytes { get; set; } = 256L * 1024;
 }
