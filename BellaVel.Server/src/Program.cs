@@ -78,7 +78,7 @@ app.Services.GetRequiredService<DeviceRegistry>();
 
 app.MapHub<BellaVelHub>("/bellavel");
 
-app.MapGet("/health", () => Results.Ok(new { status = "ok", protocol = (ushort)2 }));
+app.MapGet("/health", () => Results.Ok(new { status = "ok", protocol = ProtocolVersion.Current }));
 
 var logger = app.Services.GetRequiredService<ILogger<Program>>();
 logger.LogInformation("BellaVel server listening on port {Port}.", options.Port);
