@@ -99,7 +99,7 @@ public static class EnrollmentEndpoints
             request.DisplayName = request.DisplayName.Trim();
             // The signature must cover a challenge rebuilt from server id, device id, consumed
             // nonce and server fingerprint, so a proof made for another server or nonce fails.
-            if (request.DisplayName.Length is < 1 or > 48 || request.ClientKind is not (ClientKind.Desktop or ClientKind.Mobile) ||
+            if (request.DisplayName.Length is < 1 or > Limits.MaxDisplayNameLength || request.ClientKind is not (ClientKind.Desktop or ClientKind.Mobile) ||
                 request.JoinCode is null || request.JoinCode.Length > 128 ||
                 !DeviceProof.Verify(request.PublicKey, request.Signature, DeviceProof.Challenge(registry.ServerId, request.DeviceId, nonce, identity.Fingerprint)))
                 return Results.Ok(new AutomaticEnrollmentResult { State = "rejected", Message = "The enrollment proof is invalid or expired. Try again." });

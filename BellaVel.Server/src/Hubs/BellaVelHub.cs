@@ -203,10 +203,10 @@ public sealed class BellaVelHub(
 			return;
 		}
 
-		if (displayName.Length is 0 or > 48)
+		if (displayName.Length is 0 or > Limits.MaxDisplayNameLength)
 		{
 			await RejectAsync(RejectReason.UnknownIdentity,
-				$"Display name must be between 1 and {48} characters.");
+				$"Display name must be between 1 and {Limits.MaxDisplayNameLength} characters.");
 			return;
 		}
 
