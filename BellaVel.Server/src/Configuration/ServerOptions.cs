@@ -89,9 +89,8 @@ public sealed class ServerOptions
         {
             throw new InvalidOperationException("BellaVel:Passphrase must be at least 8 characters.");
         }
-        int port = Port;
         // Only 1 through 65535 pass, so 0 is refused and cannot ask for an ephemeral port.
-        if (port < 1 || port > 65535)
+        if (Port < 1 || Port > 65535)
         {
             throw new InvalidOperationException($"BellaVel:Port {Port} is not a valid port number.");
         }

@@ -249,7 +249,7 @@ public sealed class BellaVelHub(
 		}
 
 		// The proof must be exactly 32 bytes before it is verified against the consumed nonce.
-		if (response.Proof is not { Length: 32 } proof || !identity.VerifyProof(nonce, response.Proof))
+		if (response.Proof is not { Length: 32 } || !identity.VerifyProof(nonce, response.Proof))
 		{
 			logger.LogWarning("Rejected {DisplayName} at {ConnectionId}: passphrase did not match.", session.DisplayName, Context.ConnectionId);
 			await RejectAsync(RejectReason.BadPassphrase, "That passphrase does not match this server.");
