@@ -203,10 +203,10 @@ public sealed class BellaVelHub(
 			return;
 		}
 
-		if (displayName.Length is 0 or > 48)
+		if (displayName.Length is 0 or > Limits.MaxDisplayNameLength)
 		{
 			await RejectAsync(RejectReason.UnknownIdentity,
-				$"Display name must be between 1 and {48} characters.");
+				$"Display name must be between 1 and {Limits.MaxDisplayNameLength} characters.");
 			return;
 		}
 
@@ -249,7 +249,7 @@ public sealed class BellaVelHub(
 		}
 
 		// The proof must be exactly 32 bytes before it is verified against the consumed nonce.
-		if (response.Proof is not { Length: 32 } proof || !identity.VerifyProof(nonce, response.Proof))
+		if (response.Proof is not { Length: 32 } || !identity.VerifyProof(nonce, response.Proof))
 		{
 			logger.LogWarning("Rejected {DisplayName} at {ConnectionId}: passphrase did not match.", session.DisplayName, Context.ConnectionId);
 			await RejectAsync(RejectReason.BadPassphrase, "That passphrase does not match this server.");
