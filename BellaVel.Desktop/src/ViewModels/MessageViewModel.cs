@@ -13,7 +13,7 @@ using System.Windows.Media;
 namespace BellaVel.Desktop.ViewModels;
 
 /// <summary>
-/// One transcript entry; rendered truncated so a long body does not dominate the list (SPEC 14).
+/// One transcript entry; rendered truncated so a long body does not dominate the list.
 /// </summary>
 public sealed class MessageViewModel
 {
@@ -77,13 +77,13 @@ public sealed class MessageViewModel
     public string Text { get; }
     public DateTimeOffset SentLocal { get; }
     public Brush AuthorBrush { get; }
-    /// <summary>The "to" name of a directed message, null for one addressed to everyone (SPEC 14).</summary>
+    /// <summary>The "to" name of a directed message, null for one addressed to everyone.</summary>
     public string? Audience { get; }
 
     /// <summary>The name as the transcript writes it: "I said to" for our own lines, the sender's name otherwise.</summary>
     public string AuthorLabel => Kind == MessageKind.Outgoing ? UiText.L("I said to") : Author;
 
-    /// <summary>How the addressee, if any, is shown next to the name (SPEC 14.10). Directed outgoing
+    /// <summary>How the addressee, if any, is shown next to the name. Directed outgoing
     /// lines keep their space from the old colon; incoming ones opened into a literal parenthesis.</summary>
     public string AudienceDisplay => Audience is null ? ":" : Kind == MessageKind.Outgoing ? $" ({Audience}):" : $"({Audience}):";
     /// <summary>
@@ -101,7 +101,7 @@ public sealed class MessageViewModel
     public bool IsTruncated => Text.Length > 8192;
     public bool IsSystem => Kind == MessageKind.System;
 
-    /// <summary>The transcript stamp (SPEC 14.10): the day and the local time.</summary>
+    /// <summary>The transcript stamp: the day and the local time.</summary>
     public string Timestamp => SentLocal.ToString("dddd h:mm:ss tt");
 
     /// <summary>

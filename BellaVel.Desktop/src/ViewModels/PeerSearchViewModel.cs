@@ -15,7 +15,7 @@ using System.Windows.Data;
 namespace BellaVel.Desktop.ViewModels;
 
 /// <summary>
-/// Filters the room list by a search box (SPEC 14.7), once there are more than <see cref="Threshold"/>
+/// Filters the room list by a search box, once there are more than <see cref="Threshold"/>
 /// people in it. The filter lives here rather than in the view, so the rule can be read and tested
 /// without standing any of it up, and so a search survives the control being taken off the screen
 /// and put back.
