@@ -17,6 +17,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
+using BellaVel.Core.Protocol;
 using BellaVel.Desktop.Services;
 
 namespace BellaVel.Desktop.Controls;
@@ -256,7 +257,7 @@ public sealed class ComposeSpelling
     }
 
     private static bool WorthChecking(string text) =>
-        text.Length > 0 && text.Length <= 8192;
+        text.Length > 0 && text.Length <= Limits.MaxChatTextLength;
 
     private void Apply(int version, string text, IReadOnlyList<Misspelling> found)
     {

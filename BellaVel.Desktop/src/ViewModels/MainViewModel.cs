@@ -86,7 +86,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// Counted in string Length, so a 9,000-character message is over the limit and SendAsync
     /// offers to send it as a text file.
     /// </summary>
-    private const int MaxMessageText = 8192;
+    private const int MaxMessageText = Limits.MaxChatTextLength;
 
     /// <summary>
     /// No draft change for three seconds ends this user's own typing announcement.

@@ -7,6 +7,7 @@
  * so nothing here changes after construction.
  */
 using BellaVel.Core.Localization;
+using BellaVel.Core.Protocol;
 using System.Collections.ObjectModel;
 using System.Windows.Media;
 
@@ -35,8 +36,8 @@ public sealed class MessageViewModel
         SenderColor = senderColor == 0 ? color : senderColor;
         // An empty name or one over 64 characters becomes null, and a size outside 6 to 72 points
         // becomes 0. These are the same values used for a peer that never sent a font.
-        FontName = fontFamily is { Length: > 0 and <= 64 } ? fontFamily : null;
-        FontPoints = fontSize is >= 6 and <= 72 ? fontSize : 0;
+        FontName = fontFamily is { Length: > 0 and <= Limits.MaxFontNameLength } ? fontFamily : null;
+        FontPoints = fontSize is >= Limits.MinFontSize and <= Limits.MaxFontSize ? fontSize : 0;
         // Reads the already filtered FontName, so a rejected name and an uninstalled one both end
         // up null.
         BodyFont = Resolve(FontName);
@@ -93,12 +94,12 @@ public sealed class MessageViewModel
 
     /// <summary>The body for rendering, cut at 8192 characters; a body of any length is accepted and would
     /// otherwise become that many runs in the one shared RichTextBox.</summary>
-    public string DisplayText => IsTruncated ? UiText.F($"{Text[..8192]}\n\n[{Text.Length - 8192:N0} more characters not shown - use Save chat to get all of it]") : Text;
+    public string DisplayText => IsTruncated ? UiText.F($"{Text[..Limits.MaxChatTextLength]}\n\n[{Text.Length - Limits.MaxChatTextLength:N0} more characters not shown - use Save chat to get all of it]") : Text;
     /// <summary>
     /// This shares the 8192 cut-off with DisplayText. A 10,000-character body shows its first 8192
     /// characters followed by a note of 1,808 more.
     /// </summary>
-    public bool IsTruncated => Text.Length > 8192;
+    public bool IsTruncated => Text.Length > Limits.MaxChatTextLength;
     public bool IsSystem => Kind == MessageKind.System;
 
     /// <summary>The transcript stamp: the day and the local time.</summary>

@@ -328,7 +328,7 @@ public partial class SetupWindow : Window
         }
         var name = NameBox.Text.Trim();
         var host = HostBox.Text.Trim();
-        if (name.Length is 0 or > 48) { Fail("Your name must be between 1 and 48 characters."); return false; }
+        if (name.Length is 0 or > Limits.MaxDisplayNameLength) { Fail("Your name must be between 1 and 48 characters."); return false; }
         if (host.Length == 0) { Fail("Enter the address of the machine running the BellaVel service."); return false; }
         if (!int.TryParse(PortBox.Text.Trim(), out var port) || port is < 1 or > 65535) { Fail("Port must be a number between 1 and 65535."); return false; }
         // A server-managed client with no new invitation keeps its issued passphrase. The hidden
@@ -522,7 +522,7 @@ public partial class SetupWindow : Window
             var host = HostBox.Text.Trim();
             if (!int.TryParse(PortBox.Text, out var port)) throw new EnrollmentException(UiText.L("Enter a valid server port."));
             var name = NameBox.Text.Trim();
-            if (name.Length is < 1 or > 48) throw new EnrollmentException(UiText.L("Enter your name (up to 48 characters)."));
+            if (name.Length is < 1 or > Limits.MaxDisplayNameLength) throw new EnrollmentException(UiText.L("Enter your name (up to 48 characters)."));
             // The client is given the pin store and the fingerprint saved from an earlier
             // enrollment, to check the server's certificate.
             using var client = new AutomaticEnrollmentClient(host, port,
