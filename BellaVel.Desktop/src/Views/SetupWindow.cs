@@ -400,7 +400,7 @@ public partial class SetupWindow : Window
         var text = box.Text.Trim();
         if (text.Length == 0) { days = 0; return true; }
         return int.TryParse(text, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out days)
-            && days <= 3650;
+            && days <= ClientSettings.MaxRetentionDays;
     }
 
     private void Cancel_Click(object sender, RoutedEventArgs e) => DialogResult = false;
