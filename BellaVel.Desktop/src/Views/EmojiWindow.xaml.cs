@@ -80,8 +80,7 @@ public partial class EmojiWindow : Window
             // A checked item marks the tile's current category; clicking any item moves the tile
             // to that category.
             MenuItem item = new() { Header = category, IsCheckable = true, IsChecked = emoji.Category == category };
-            string chosen = category;
-            item.Click += (_, _) => _model.Assign(emoji, chosen);
+            item.Click += (_, _) => _model.Assign(emoji, category);
             menu.Items.Add(item);
         }
 
