@@ -109,8 +109,8 @@ internal static class SettingsMigration
     /// </summary>
     private static void Move(string from, string to)
     {
-        var open = Directory.Exists(from);
-        if (!open && !File.Exists(from))
+        var isFolder = Directory.Exists(from);
+        if (!isFolder && !File.Exists(from))
         {
             return;                                                 // old folder holds no such state
         }
@@ -123,7 +123,7 @@ internal static class SettingsMigration
         {
             try
             {
-                if (open)
+                if (isFolder)
                 {
                     Directory.Move(from, to);
                 }
