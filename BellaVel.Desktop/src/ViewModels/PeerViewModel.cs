@@ -62,9 +62,9 @@ public sealed partial class PeerViewModel : ObservableObject
     /// </summary>
     private static Brush Frozen(byte r, byte g, byte b)
     {
-        var b2 = new SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
-        b2.Freeze();
-        return b2;
+        var brush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
+        brush.Freeze();
+        return brush;
     }
 
     /// <summary>Row background follows the selected / sending / unselected priority.</summary>
