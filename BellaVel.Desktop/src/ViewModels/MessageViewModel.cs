@@ -7,13 +7,14 @@
  * so nothing here changes after construction.
  */
 using BellaVel.Core.Localization;
+using BellaVel.Core.Protocol;
 using System.Collections.ObjectModel;
 using System.Windows.Media;
 
 namespace BellaVel.Desktop.ViewModels;
 
 /// <summary>
-/// One transcript entry; rendered truncated so a long body does not dominate the list (SPEC 14).
+/// One transcript entry; rendered truncated so a long body does not dominate the list.
 /// </summary>
 public sealed class MessageViewModel
 {
@@ -35,8 +36,8 @@ public sealed class MessageViewModel
         SenderColor = senderColor == 0 ? color : senderColor;
         // An empty name or one over 64 characters becomes null, and a size outside 6 to 72 points
         // becomes 0. These are the same values used for a peer that never sent a font.
-        FontName = fontFamily is { Length: > 0 and <= 64 } ? fontFamily : null;
-        FontPoints = fontSize is >= 6 and <= 72 ? fontSize : 0;
+        FontName = fontFamily is { Length: > 0 and <= Limits.MaxFontNameLength } ? fontFamily : null;
+        FontPoints = fontSize is >= Limits.MinFontSize and <= Limits.MaxFontSize ? fontSize : 0;
         // Reads the already filtered FontName, so a rejected name and an uninstalled one both end
         // up null.
         BodyFont = Resolve(FontName);
@@ -77,13 +78,13 @@ public sealed class MessageViewModel
     public string Text { get; }
     public DateTimeOffset SentLocal { get; }
     public Brush AuthorBrush { get; }
-    /// <summary>The "to" name of a directed message, null for one addressed to everyone (SPEC 14).</summary>
+    /// <summary>The "to" name of a directed message, null for one addressed to everyone.</summary>
     public string? Audience { get; }
 
     /// <summary>The name as the transcript writes it: "I said to" for our own lines, the sender's name otherwise.</summary>
     public string AuthorLabel => Kind == MessageKind.Outgoing ? UiText.L("I said to") : Author;
 
-    /// <summary>How the addressee, if any, is shown next to the name (SPEC 14.10). Directed outgoing
+    /// <summary>How the addressee, if any, is shown next to the name. Directed outgoing
     /// lines keep their space from the old colon; incoming ones opened into a literal parenthesis.</summary>
     public string AudienceDisplay => Audience is null ? ":" : Kind == MessageKind.Outgoing ? $" ({Audience}):" : $"({Audience}):";
     /// <summary>
@@ -93,15 +94,15 @@ public sealed class MessageViewModel
 
     /// <summary>The body for rendering, cut at 8192 characters; a body of any length is accepted and would
     /// otherwise become that many runs in the one shared RichTextBox.</summary>
-    public string DisplayText => IsTruncated ? UiText.F($"{Text[..8192]}\n\n[{Text.Length - 8192:N0} more characters not shown - use Save chat to get all of it]") : Text;
+    public string DisplayText => IsTruncated ? UiText.F($"{Text[..Limits.MaxChatTextLength]}\n\n[{Text.Length - Limits.MaxChatTextLength:N0} more characters not shown - use Save chat to get all of it]") : Text;
     /// <summary>
     /// This shares the 8192 cut-off with DisplayText. A 10,000-character body shows its first 8192
     /// characters followed by a note of 1,808 more.
     /// </summary>
-    public bool IsTruncated => Text.Length > 8192;
+    public bool IsTruncated => Text.Length > Limits.MaxChatTextLength;
     public bool IsSystem => Kind == MessageKind.System;
 
-    /// <summary>The transcript stamp (SPEC 14.10): the day and the local time.</summary>
+    /// <summary>The transcript stamp: the day and the local time.</summary>
     public string Timestamp => SentLocal.ToString("dddd h:mm:ss tt");
 
     /// <summary>
