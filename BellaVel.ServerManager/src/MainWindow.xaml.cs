@@ -745,11 +745,11 @@ public partial class MainWindow : Window
 
         if (configuration is null || !service.Matches(configuration.ExecutablePath))
             return (false, false);
-        var lan = MatchesRule("BellaVel Server - private LAN", "LocalSubnet", 2);
+        var lan = MatchesRule(LanFirewall.RuleName, "LocalSubnet", 2);
         // The remote rule is checked only when a client endpoint is saved, against that endpoint's
         // allowed sources.
         var remote = configuration.ClientEndpoint is { } endpoint &&
-            MatchesRule("BellaVel Server - remote access", endpoint.Sources, 7);
+            MatchesRule(RemoteAccessFirewall.RuleName, endpoint.Sources, 7);
         return (lan, remote);
     }
 

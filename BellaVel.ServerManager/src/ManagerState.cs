@@ -286,7 +286,7 @@ public sealed class ManagerState : INotifyPropertyChanged
         false when Management is not null => UiText.L("This server is running as a local console/test process. Use its Stop-TestServer.ps1 before installing a Windows service, then reload settings."),
         false => UiText.L("Save a passphrase, then install the service. It will start automatically with Windows; use Start to run it now."),
         true when Configuration is not null && !MatchesService => UiText.L("Another server folder is installed as the service. Browse to its executable to manage it."),
-        true => UiText.F($"Service: {"BellaVel Server"}. Service controls affect connected clients.")
+        true => UiText.F($"Service: {WindowsServiceManager.ServiceName}. Service controls affect connected clients.")
     };
 
     /// <summary>
