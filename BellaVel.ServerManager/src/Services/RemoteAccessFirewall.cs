@@ -116,7 +116,7 @@ public static class RemoteAccessFirewall
             clone.InterfaceTypes = original.InterfaceTypes; object interfaces = original.Interfaces;
             // An unset Interfaces value can come back as null or DBNull, so it is copied only when
             // it holds a value.
-            if (interfaces != null && interfaces != (object)DBNull.Value) clone.Interfaces = interfaces;
+            if (interfaces != null && interfaces != DBNull.Value) clone.Interfaces = interfaces;
             clone.Profiles = original.Profiles; clone.Direction = original.Direction; clone.Action = original.Action;
             clone.EdgeTraversal = original.EdgeTraversal; clone.Enabled = original.Enabled;
             return clone;

@@ -161,8 +161,8 @@ public sealed class ServerConfigurationStore
                 // Administrators and the current user. The ACL is applied before the passphrase
                 // bytes are written.
                 security.SetAccessRuleProtection(true, false);
-                security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule((System.Security.Principal.IdentityReference)new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null!), System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule((System.Security.Principal.IdentityReference)new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null!), System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null!), System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null!), System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
                 using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
                 security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(identity.User!, System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
                 new FileInfo(temporary).SetAccessControl(security);
