@@ -307,7 +307,7 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             // The same exception text goes to the status bar and to the warning box.
-            _state.StatusMessage = (UiText.L("Could not complete the operation: ")) + ex.Message;
+            _state.StatusMessage = UiText.L("Could not complete the operation: ") + ex.Message;
             MessageBox.Show(this, ex.Message, UiText.L("BellaVel Server Manager"), MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally { _state.Busy = false; NoteActivity(); }
