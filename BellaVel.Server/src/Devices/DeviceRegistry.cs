@@ -865,7 +865,7 @@ public sealed class DeviceRegistry : IDisposable
             var existing = ReadChannels(transaction);
             // The limit of 32 matches the maximum that `ValidateChannels` accepts per device or
             // invitation.
-            if (existing.Length >= 32)
+            if (existing.Length >= ChannelRules.MaximumChannels)
                 throw new InvalidOperationException("A server supports up to 32 channels.");
             // Returns the trimmed and normalized name, and throws on a bad name, a bad color or a
             // case-insensitive duplicate.
@@ -1021,7 +1021,7 @@ public sealed class DeviceRegistry : IDisposable
     private Guid[] ValidateChannels(Guid[]? ids, SqliteTransaction? transaction)
     {
         // Reads the channel list once per id. This is bounded by the limit of 32.
-        if (ids is not { Length: >= 1 and <= 32 } || ids.Distinct().Count() != ids.Length ||
+        if (ids is not { Length: >= 1 and <= ChannelRules.MaximumChannels } || ids.Distinct().Count() != ids.Length ||
             ids.Any(id => !ReadChannels(transaction).Any(c => c.Id == id)))
             throw new InvalidOperationException("Choose at least one existing channel, without duplicates.");
         // Sorting gives a canonical order for the ids that callers store and return.
