@@ -5,6 +5,7 @@
  */
 using System.Security.Cryptography;
 using BellaVel.Core.Enrollment;
+using BellaVel.Core.Protocol;
 using System.Threading;
 
 namespace BellaVel.Server.Enrollment;
@@ -25,7 +26,7 @@ public sealed class EnrollmentChallenges
         {
             ChallengeId = Guid.NewGuid(),
             ServerId = serverId,
-            Nonce = RandomNumberGenerator.GetBytes(32),
+            Nonce = RandomNumberGenerator.GetBytes(Limits.AuthNonceBytes),
             Fingerprint = fingerprint,
             Mode = mode
         };
